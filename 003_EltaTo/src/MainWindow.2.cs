@@ -11,13 +11,9 @@ using Microsoft.Win32;
 using System.IO.Ports;
 using System.Collections.Concurrent;
 using Microsoft.Data.SqlClient;
-using NModbus;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using QuestPDF.Fluent;
-using QuestPDF.Infrastructure;
-using QuestPDF.Helpers;
 using EltaTo.Services;
 
 namespace EltaTo

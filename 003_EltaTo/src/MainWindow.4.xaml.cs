@@ -1,5 +1,4 @@
 #nullable disable
-using HPLabelPrinter;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;

@@ -11,8 +11,6 @@ using System.Windows.Controls.Primitives;
 using Microsoft.Data.SqlClient;
 using System.Windows.Media.Animation;
 using MQTTnet;
-using MQTTnet.Client;
-using NModbus;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Collections.ObjectModel;

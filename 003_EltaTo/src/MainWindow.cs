@@ -19,6 +19,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
+using EltaTo.Services;
 using Brushes = System.Windows.Media.Brushes;
 using Orientation = System.Windows.Controls.Orientation;
 using Path = System.IO.Path;

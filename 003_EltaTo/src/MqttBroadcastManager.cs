@@ -15,8 +15,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient; // Core SqlClient
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Server;
+using EltaTo.Services;
 
 namespace EltaTo;
 
@@ -160,7 +160,7 @@ public sealed partial class MqttBroadcastManager
         {
             try
             {
-                var factory = new MqttFactory();
+                var factory = new MqttClientFactory();
                 using var testClient = factory.CreateMqttClient();
                 var options = new MqttClientOptionsBuilder()
                     .WithTcpServer(brokerHost, brokerPort, AddressFamily.Unspecified)
@@ -464,7 +464,7 @@ public sealed partial class MqttBroadcastManager
                 $"Port {port} is already used by '{preOwner.Name}' (PID {preOwner.Pid}). " +
                 $"Free port {port} or switch MQTT Mode to 'Auto' or 'Client'.");
 
-        var factory = new MqttFactory();
+        var factory = new MqttServerFactory();
         var serverOptions = new MqttServerOptionsBuilder()
             .WithDefaultEndpoint()
             .WithDefaultEndpointPort(port)
@@ -503,7 +503,7 @@ public sealed partial class MqttBroadcastManager
             _mqttClient = null;
         }
 
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         var client = factory.CreateMqttClient();
 
         client.ApplicationMessageReceivedAsync += e =>
