@@ -141,7 +141,7 @@ namespace EltaTo
                 // Get the Station Name
                 string machineName = config.ContainsKey("TelegramMachineName") && !string.IsNullOrWhiteSpace(config["TelegramMachineName"]) 
                     ? config["TelegramMachineName"] 
-                    : (config.ContainsKey("PrinterName") ? config["PrinterName"] : "Print Station");
+                    : (config.ContainsKey("TargetPrinterName") ? config["TargetPrinterName"] : "Print Station");
 
                 // Generate Premium Native PDF Report
                 var pdfGen = new ReportGenerator();
