@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Data;
+using System.Linq;
 using System.IO.Ports;
 using System.Threading;
 using System.Threading.Tasks;
@@ -154,6 +155,39 @@ aggMode = "Monthly";
 }
 
 var aggregatedLogs = _dbManager.GetHistoricalEnergyLogs(start, end, aggMode);
+
+// One bar per period, oldest first; each bar's length is its value relative to the largest value
+// shown (negative values draw no bar).
+Func<EnergyLogData, float> pick = metric == "Total KVA" ? d => d.Total_KVA
+    : metric == "Avg Voltage" ? d => d.Voltage_Avg_LN
+    : metric == "Avg Current" ? d => d.Current_Avg
+    : d => d.Total_KW;
+float max = aggregatedLogs.Count > 0 ? aggregatedLogs.Max(pick) : 0;
+string periodFormat = aggMode == "Hourly" ? "dd MMM HH:00" : aggMode == "Monthly" ? "MMM yyyy" : "dd MMM yyyy";
+AnalyticsBarsPanel.Children.Clear();
+if (aggregatedLogs.Count == 0)
+{
+AnalyticsBarsPanel.Children.Add(new TextBlock { Text = "No readings in this period.", Foreground = Brushes.Gray });
+}
+foreach (var row in aggregatedLogs)
+{
+float value = pick(row);
+var line = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+var period = new TextBlock { Text = row.Timestamp.ToString(periodFormat), Width = 120 };
+var amount = new TextBlock { Text = value.ToString("N2"), Width = 90, TextAlignment = TextAlignment.Right };
+DockPanel.SetDock(period, Dock.Left);
+DockPanel.SetDock(amount, Dock.Right);
+line.Children.Add(period);
+line.Children.Add(amount);
+line.Children.Add(new Border
+{
+Background = new SolidColorBrush(Color.FromRgb(52, 152, 219)),
+Height = 14,
+HorizontalAlignment = HorizontalAlignment.Left,
+Width = max > 0 && value > 0 ? value / max * 500 : 0
+});
+AnalyticsBarsPanel.Children.Add(line);
+}
 }
 
 private void LoadConfig()
