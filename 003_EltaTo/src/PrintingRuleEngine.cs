@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Documents;
@@ -405,6 +408,368 @@ namespace EltaTo
             {
                 MessageBox.Show("Could not open log file: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+    }
+
+    // =========================================================================
+    // 2. PRINT ENGINE
+    // =========================================================================
+    /// <summary>
+    /// Watches the machines' CSV file (WatchFilePath) and turns every row appended to it into a
+    /// label: the PRN template filled from the row and the line's print-master row, sent to the
+    /// printer while IsPrintingEnabled, saved to the print history and reported through the
+    /// events. Start() reads the settings anew, so Stop() then Start() applies saved changes.
+    /// The events are raised on a worker thread.
+    /// </summary>
+    public class PrintingRuleEngine
+    {
+        private const string StatusPrinted = "Printed";
+        private const string StatusFailed = "Failed";
+        private const string StatusCaptured = "Captured";
+
+        private readonly DatabaseManager _dbManager;
+        // _readLock guards the read position only and is never held while an event is raised, so
+        // Start/Stop on the UI thread cannot wait on a worker that waits on the UI thread.
+        private readonly object _readLock = new object();
+        private readonly object _processLock = new object();
+
+        private FileSystemWatcher _watcher;
+        // The bytes of the watched file handled so far: their count and their SHA-256.
+        private long _readOffset;
+        private IncrementalHash _readHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+        private bool _fileReplaced;
+        private string _watchFilePath = "";
+        private string _printerName = "";
+        private string _template = "";
+        private string _ruleOutputPath = "";
+        private List<CsvMapping> _mappings = new List<CsvMapping>();
+        private List<PrintingRule> _rules = new List<PrintingRule>();
+
+        /// <summary>
+        /// The operator's printing gate. While false, appended rows are still captured, checked
+        /// and saved to the history, but no label is sent.
+        /// </summary>
+        public bool IsPrintingEnabled { get; set; }
+
+        public event EventHandler<string> OnPrinterError;
+        public event Action<string, string, string, string, string, string> OnPrintJobCompleted;
+        public event Action<string, string, string> OnBareWireDetected;
+
+        public PrintingRuleEngine(DatabaseManager dbManager)
+        {
+            _dbManager = dbManager;
+        }
+
+        /// <summary>
+        /// Loads the settings and starts watching WatchFilePath. Rows already in the file are
+        /// skipped (ScanMissingBtn imports those); an empty path or a missing folder leaves the
+        /// engine idle.
+        /// </summary>
+        public void Start()
+        {
+            Stop();
+
+            var config = _dbManager.GetGlobalConfig();
+            _watchFilePath = ConfigValue(config, "WatchFilePath");
+            _printerName = ConfigValue(config, "TargetPrinterName");
+            _template = ConfigValue(config, "LabelTemplateContent");
+            _mappings = _dbManager.GetCsvMappings();
+            _rules = _dbManager.GetPrintingRules();
+            string ruleOutput = ConfigValue(config, "RuleDefaultOutput").Trim();
+            _ruleOutputPath = ruleOutput.Length > 0
+                ? ruleOutput
+                : Path.Combine(AppContext.BaseDirectory, "Logs", "Printed", $"Rules_{DateTime.Now:yyyyMMdd_HHmmss}.log");
+
+            if (string.IsNullOrWhiteSpace(_watchFilePath)) return;
+            _watchFilePath = Path.GetFullPath(_watchFilePath);
+            string folder = Path.GetDirectoryName(_watchFilePath);
+            if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return;
+
+            // Everything up to the end of the last complete line counts as already there.
+            lock (_readLock)
+            {
+                _readOffset = 0;
+                _readHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                _fileReplaced = false;
+                if (File.Exists(_watchFilePath)) ReadNewLines();
+            }
+
+            _watcher = new FileSystemWatcher(folder, Path.GetFileName(_watchFilePath))
+            {
+                NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite | NotifyFilters.Size
+            };
+            _watcher.Changed += OnWatchFileEvent;
+            _watcher.Created += OnWatchFileEvent;
+            _watcher.Deleted += OnWatchFileEvent;
+            _watcher.Renamed += OnWatchFileEvent;
+            _watcher.EnableRaisingEvents = true;
+
+            // Catches a row appended between the read above and the watcher starting.
+            System.Threading.Tasks.Task.Run(ProcessNewRows);
+        }
+
+        public void Stop()
+        {
+            if (_watcher != null)
+            {
+                _watcher.EnableRaisingEvents = false;
+                _watcher.Dispose();
+                _watcher = null;
+            }
+        }
+
+        private void OnWatchFileEvent(object sender, FileSystemEventArgs e)
+        {
+            // Created, Deleted or Renamed means the file was replaced.
+            if (e.ChangeType != WatcherChangeTypes.Changed)
+            {
+                lock (_readLock)
+                {
+                    _fileReplaced = true;
+                }
+            }
+            ProcessNewRows();
+        }
+
+        private void ProcessNewRows()
+        {
+            // Runs on watcher threads, where an escaping exception would end the program.
+            try
+            {
+                lock (_processLock)
+                {
+                    List<string> lines;
+                    lock (_readLock)
+                    {
+                        if (!File.Exists(_watchFilePath)) return;
+                        lines = ReadNewLines();
+                    }
+                    foreach (string line in lines)
+                    {
+                        try
+                        {
+                            ProcessRow(line);
+                        }
+                        catch (Exception ex)
+                        {
+                            Console.WriteLine("Print engine row error: " + ex.Message);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Print engine read error: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Returns the complete lines (ended by a line feed) after the bytes handled so far and
+        /// counts them as handled; a line the machine is still writing stays for the next read.
+        /// Called under _readLock.
+        /// </summary>
+        private List<string> ReadNewLines()
+        {
+            var lines = new List<string>();
+            // Shared so the machine can keep writing, and replace the file, while it is read.
+            using (var fs = new FileStream(_watchFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                // A replaced (or shorter) file goes on after the handled bytes only when it starts
+                // with them, as a copy saved over the old file does; otherwise all its rows are new.
+                if (_fileReplaced || fs.Length < _readOffset)
+                {
+                    _fileReplaced = false;
+                    if (!StartsWithHandledBytes(fs))
+                    {
+                        _readOffset = 0;
+                        _readHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                    }
+                }
+
+                fs.Position = _readOffset;
+                byte[] buffer = new byte[fs.Length - _readOffset];
+                int read = 0;
+                int n;
+                while (read < buffer.Length && (n = fs.Read(buffer, read, buffer.Length - read)) > 0)
+                {
+                    read += n;
+                }
+                int end = read > 0 ? Array.LastIndexOf(buffer, (byte)'\n', read - 1) : -1;
+                if (end < 0) return lines;
+
+                string text = Encoding.UTF8.GetString(buffer, 0, end + 1);
+                if (_readOffset == 0) text = text.TrimStart('\uFEFF');
+                _readHash.AppendData(buffer, 0, end + 1);
+                _readOffset += end + 1;
+                foreach (string line in text.Split('\n'))
+                {
+                    if (line.Trim().Length > 0) lines.Add(line.TrimEnd('\r'));
+                }
+            }
+            return lines;
+        }
+
+        private bool StartsWithHandledBytes(FileStream fs)
+        {
+            if (fs.Length < _readOffset) return false;
+            byte[] prefix = new byte[_readOffset];
+            fs.Position = 0;
+            int read = 0;
+            int n;
+            while (read < prefix.Length && (n = fs.Read(prefix, read, prefix.Length - read)) > 0)
+            {
+                read += n;
+            }
+            return read == prefix.Length && SHA256.HashData(prefix).AsSpan().SequenceEqual(_readHash.GetCurrentHash());
+        }
+
+        private void ProcessRow(string line)
+        {
+            string[] fields = line.Split(',');
+            CsvMapping spoolMap = _mappings.FirstOrDefault(m => m.IsSpoolIdentifier);
+            CsvMapping lineMap = _mappings.FirstOrDefault(m => m.IsLineIdentifier);
+            string spoolId = spoolMap != null ? FieldAt(fields, spoolMap.ColumnIndex) : "";
+            string lineName = lineMap != null ? FieldAt(fields, lineMap.ColumnIndex) : "";
+
+            var lineRow = _dbManager.FetchRowByLineName(lineName);
+            string coilNo = lineRow.FirstOrDefault(kvp => string.Equals(kvp.Key, "Coil", StringComparison.OrdinalIgnoreCase)).Value ?? "";
+            string label = ComposeLabel(_template, fields, _mappings, lineRow);
+
+            foreach (var rule in MatchingRules(_rules, fields))
+            {
+                AppendRuleOutput($"{DateTime.Now:yyyy-MM-dd HH:mm:ss} | Line: {lineName} | Spool: {spoolId} | Rule: {rule.RuleName} | Output: {rule.OutputValue}");
+            }
+
+            if (IsBareWire(fields, _mappings))
+            {
+                string date = MappedField(fields, _mappings, "Date") ?? DateTime.Now.ToString("yyyy-MM-dd");
+                string time = MappedField(fields, _mappings, "Time") ?? DateTime.Now.ToString("HH:mm:ss");
+                OnBareWireDetected?.Invoke(date, time, spoolId);
+            }
+
+            string status = StatusCaptured;
+            if (IsPrintingEnabled)
+            {
+                status = RawPrinterHelper.SendStringToPrinter(_printerName, label) ? StatusPrinted : StatusFailed;
+            }
+
+            string fileName = Path.GetFileName(_watchFilePath);
+            try
+            {
+                _dbManager.InsertPrintLog(lineName, spoolId, coilNo, fileName, status, label);
+            }
+            catch (Exception ex)
+            {
+                // The row is still reported, so the window shows it and a failed print still
+                // stops printing.
+                Console.WriteLine("Error saving print log: " + ex.Message);
+            }
+
+            OnPrintJobCompleted?.Invoke(fileName, lineName, coilNo, spoolId, status, label);
+
+            if (status == StatusFailed)
+            {
+                OnPrinterError?.Invoke(this, $"The label for spool {spoolId} (line {lineName}) could not be sent to printer '{_printerName}'. Please check the printer connection.");
+            }
+        }
+
+        private void AppendRuleOutput(string text)
+        {
+            try
+            {
+                string folder = Path.GetDirectoryName(Path.GetFullPath(_ruleOutputPath));
+                if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
+                File.AppendAllText(_ruleOutputPath, text + Environment.NewLine, Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                // A rules file that cannot be written never holds back the label.
+                Console.WriteLine("Error writing rule output: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Fills the template: each #ColumnName# of the mappings becomes the row's field at the
+        /// mapping's ColumnIndex (empty past the row's end), then each #Key# of the line's
+        /// print-master row becomes its value, as ReprintBtn_Click rebuilds an old label.
+        /// Placeholders match without regard to case.
+        /// </summary>
+        public static string ComposeLabel(string template, string[] fields, IEnumerable<CsvMapping> mappings, IEnumerable<KeyValuePair<string, string>> lineRow)
+        {
+            string label = template ?? "";
+            foreach (var map in mappings)
+            {
+                if (string.IsNullOrEmpty(map.ColumnName)) continue;
+                label = label.Replace("#" + map.ColumnName + "#", FieldAt(fields, map.ColumnIndex), StringComparison.OrdinalIgnoreCase);
+            }
+            foreach (var kvp in lineRow)
+            {
+                label = label.Replace("#" + kvp.Key + "#", kvp.Value ?? "", StringComparison.OrdinalIgnoreCase);
+            }
+            return label;
+        }
+
+        /// <summary>
+        /// The enabled rules that hold for the row, by SortOrder. A rule holds when the field at
+        /// its ColumnIdentifier (a column index) compares with ThresholdValue by its Operator
+        /// (&gt;, &gt;=, &lt;, &lt;=): as numbers when both are numbers, else as text. A column
+        /// past the row's end or another operator never holds.
+        /// </summary>
+        public static List<PrintingRule> MatchingRules(IEnumerable<PrintingRule> rules, string[] fields)
+        {
+            var matching = new List<PrintingRule>();
+            foreach (var rule in rules.Where(r => r.IsEnabled).OrderBy(r => r.SortOrder))
+            {
+                if (!int.TryParse((rule.ColumnIdentifier ?? "").Trim(), out int index) || index < 0 || index >= fields.Length) continue;
+
+                string value = fields[index].Trim();
+                string threshold = (rule.ThresholdValue ?? "").Trim();
+                int cmp = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double number)
+                          && double.TryParse(threshold, NumberStyles.Float, CultureInfo.InvariantCulture, out double limit)
+                    ? number.CompareTo(limit)
+                    : string.Compare(value, threshold, StringComparison.OrdinalIgnoreCase);
+
+                bool holds;
+                switch ((rule.Operator ?? "").Trim())
+                {
+                    case ">": holds = cmp > 0; break;
+                    case ">=": holds = cmp >= 0; break;
+                    case "<": holds = cmp < 0; break;
+                    case "<=": holds = cmp <= 0; break;
+                    default: holds = false; break;
+                }
+                if (holds) matching.Add(rule);
+            }
+            return matching;
+        }
+
+        /// <summary>
+        /// True when the row's BareALM field (Elvalor's name for the bare-wire alarm, found
+        /// through the mapping of that name) is a number other than zero.
+        /// </summary>
+        public static bool IsBareWire(string[] fields, IEnumerable<CsvMapping> mappings)
+        {
+            string bareAlm = MappedField(fields, mappings, "BareALM");
+            return double.TryParse(bareAlm, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) && value != 0;
+        }
+
+        /// <summary>
+        /// The field of the mapping with this column name, or null when no mapping has it.
+        /// </summary>
+        private static string MappedField(string[] fields, IEnumerable<CsvMapping> mappings, string columnName)
+        {
+            CsvMapping map = mappings.FirstOrDefault(m => string.Equals(m.ColumnName, columnName, StringComparison.OrdinalIgnoreCase));
+            return map != null ? FieldAt(fields, map.ColumnIndex) : null;
+        }
+
+        private static string FieldAt(string[] fields, int index)
+        {
+            return index >= 0 && index < fields.Length ? fields[index].Trim() : "";
+        }
+
+        private static string ConfigValue(Dictionary<string, string> config, string key)
+        {
+            return config.TryGetValue(key, out string value) && value != null ? value : "";
         }
     }
 }
