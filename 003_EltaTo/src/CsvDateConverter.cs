@@ -125,7 +125,7 @@ namespace EltaTo
             }
         }
 
-        private static async Task<bool> ProcessFileAsync(string filePath)
+        internal static async Task<bool> ProcessFileAsync(string filePath)
         {
             int maxRetries = 5;
             // An IOException (such as a file locked by its writer) is retried up to 5 times, 1 s

@@ -934,7 +934,7 @@ poll(); setInterval(poll,1000);
         return "";
     }
 
-    private static string BuildElvalorConnectionString(string server, string db, string user, string pass)
+    internal static string BuildElvalorConnectionString(string server, string db, string user, string pass)
     {
         var builder = new SqlConnectionStringBuilder
         {
