@@ -28,6 +28,8 @@ namespace EltaTo
         // Status given to rows that ScanAndInsertMissingRecords imports from the watch CSV; they
         // were not printed by this station, so they do not count as printed labels.
         private const string ImportedStatus = "Imported";
+        /// <summary>The print engine's status for a label that reached the printer.</summary>
+        private const string PrintedStatus = "Printed";
         private const string FailedStatus = "Failed";
 
         // Cleanup deletes and shrinks can run for minutes on a large database.
@@ -1022,12 +1024,11 @@ END";
             using (var conn = GetConnection())
             {
                 conn.Open();
-                using (var cmd = new SqlCommand("SELECT COUNT(*) FROM dbo.PrintHistory WHERE [Timestamp] >= @Start AND [Timestamp] < @End AND (Status IS NULL OR Status NOT IN (@Failed, @Imported))", conn))
+                using (var cmd = new SqlCommand("SELECT COUNT(*) FROM dbo.PrintHistory WHERE [Timestamp] >= @Start AND [Timestamp] < @End AND Status = @Printed", conn))
                 {
                     cmd.Parameters.Add(Time("@Start", start));
                     cmd.Parameters.Add(Time("@End", end));
-                    cmd.Parameters.Add(Text("@Failed", FailedStatus, 50));
-                    cmd.Parameters.Add(Text("@Imported", ImportedStatus, 50));
+                    cmd.Parameters.Add(Text("@Printed", PrintedStatus, 50));
                     stats.TotalLabelsPrinted = (int)cmd.ExecuteScalar();
                 }
                 using (var cmd = new SqlCommand("SELECT [Timestamp], SpoolId FROM dbo.PrintHistory WHERE [Timestamp] >= @Start AND [Timestamp] < @End AND Status = @Failed ORDER BY [Timestamp]", conn))
