@@ -656,7 +656,7 @@ END";
                 throw new InvalidOperationException("Invalid Elvalor DB name: " + elvalorDb);
 
             var lines = new List<string>();
-            using (var conn = new SqlConnection(BuildElvalorConnectionString(server, elvalorDb, elvalorUser, elvalorPass)))
+            using (var conn = new SqlConnection(MqttBroadcastManager.BuildElvalorConnectionString(server, elvalorDb, elvalorUser, elvalorPass)))
             {
                 conn.Open();
                 using (var cmd = new SqlCommand($"SELECT DISTINCT Line FROM [{elvalorDb}].[dbo].[status] WITH (NOLOCK) WHERE Line IS NOT NULL", conn))
@@ -995,7 +995,7 @@ END";
             if (!SafeSqlIdent.IsMatch(db))
                 throw new InvalidOperationException("Invalid Elvalor DB name: " + db);
 
-            using (var conn = new SqlConnection(BuildElvalorConnectionString(server, db, elvalorUser, elvalorPass)))
+            using (var conn = new SqlConnection(MqttBroadcastManager.BuildElvalorConnectionString(server, db, elvalorUser, elvalorPass)))
             {
                 conn.Open();
                 using (var cmd = new SqlCommand($"SELECT sxsj, SpoolID, ApxWt, BareALM FROM [{db}].[dbo].[jxx] WITH (NOLOCK) WHERE sxsj >= @Start AND sxsj < @End ORDER BY sxsj", conn))
@@ -1062,8 +1062,8 @@ END";
                 string server = ReadElvalorServer();
                 string db = elvalorDb ?? "";
                 return DatabaseStorageHelper.QueryDatabaseStorage(db,
-                    BuildElvalorConnectionString(server, "master", elvalorUser, elvalorPass),
-                    BuildElvalorConnectionString(server, db, elvalorUser, elvalorPass));
+                    MqttBroadcastManager.BuildElvalorConnectionString(server, "master", elvalorUser, elvalorPass),
+                    MqttBroadcastManager.BuildElvalorConnectionString(server, db, elvalorUser, elvalorPass));
             }
             catch (Exception ex)
             {
@@ -1125,7 +1125,7 @@ END";
                     report.LogSteps.Add($"1. Measure: Elvalor {report.BeforeElvalor.TotalSizeMB:F2} MB ({report.BeforeElvalor.StatusMessage}), ELVAZO-Print {report.BeforeElvazo.TotalSizeMB:F2} MB ({report.BeforeElvazo.StatusMessage})");
 
                     string server = ReadElvalorServer();
-                    string elvalorConnStr = BuildElvalorConnectionString(server, elvalorDb, elvalorUser, elvalorPass);
+                    string elvalorConnStr = MqttBroadcastManager.BuildElvalorConnectionString(server, elvalorDb, elvalorUser, elvalorPass);
                     bool elvalorNameOk = SafeSqlIdent.IsMatch(elvalorDb);
                     string localDb = new SqlConnectionStringBuilder(_connectionString).InitialCatalog;
                     bool localNameOk = SafeSqlIdent.IsMatch(localDb);
@@ -1251,28 +1251,6 @@ END";
             {
                 return "localhost";
             }
-        }
-
-        // Same form as MqttBroadcastManager's: SQL authentication when a user is set, otherwise
-        // Windows authentication.
-        private static string BuildElvalorConnectionString(string server, string db, string user, string pass)
-        {
-            var builder = new SqlConnectionStringBuilder
-            {
-                DataSource = server ?? "",
-                InitialCatalog = db ?? "",
-                TrustServerCertificate = true
-            };
-            if (!string.IsNullOrWhiteSpace(user))
-            {
-                builder.UserID = user;
-                builder.Password = pass ?? "";
-            }
-            else
-            {
-                builder.IntegratedSecurity = true;
-            }
-            return builder.ConnectionString;
         }
 
         private static int RunMaintenance(string connectionString, string sql, params SqlParameter[] parameters)
