@@ -54,9 +54,9 @@ namespace EltaTo
                     // Only checked after a failed test in built-in broker mode; a port held by
                     // this app itself is not offered for freeing.
                     var portOwner = _mqttManager.GetPortOwner(parsedPort);
-                    if (portOwner.IsOccupied && !portOwner.IsElvazoPrintItself)
+                    if (portOwner.Free && !portOwner.IsSelf)
                     {
-                        string promptMessage = $"{msg}\n\nDo you want ELVAZO-Print to stop '{portOwner.ProcessName}' (PID {portOwner.ProcessId}) and free port {parsedPort} now?";
+                        string promptMessage = $"{msg}\n\nDo you want ELVAZO-Print to stop '{portOwner.Name}' (PID {portOwner.Pid}) and free port {parsedPort} now?";
                         if (MessageBox.Show(promptMessage, "MQTT Port Conflict — Free Port?", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                         {
                             var freeResult = await _mqttManager.TryFreePortForBuiltInBrokerAsync(parsedPort);
@@ -115,12 +115,12 @@ namespace EltaTo
                     // This check runs before anything is saved, so declining or failing to free
                     // the port leaves the stored settings unchanged.
                     var portOwner = _mqttManager.GetPortOwner(parsedPort);
-                    if (portOwner.IsOccupied && !portOwner.IsElvazoPrintItself)
+                    if (portOwner.Free && !portOwner.IsSelf)
                     {
-                        string promptMessage = $"Port {parsedPort} is currently used by external software: '{portOwner.ProcessName}' (PID {portOwner.ProcessId}).\n\n" +
+                        string promptMessage = $"Port {parsedPort} is currently used by external software: '{portOwner.Name}' (PID {portOwner.Pid}).\n\n" +
                                                $"ELVAZO-Print's Built-in Broker cannot start until port {parsedPort} is freed.\n\n" +
-                                               $"Click YES to stop '{portOwner.ProcessName}' and free port {parsedPort} for ELVAZO-Print.\n" +
-                                               $"Click NO to keep '{portOwner.ProcessName}' running (or switch MQTT Mode to 'Auto' or 'Client').";
+                                               $"Click YES to stop '{portOwner.Name}' and free port {parsedPort} for ELVAZO-Print.\n" +
+                                               $"Click NO to keep '{portOwner.Name}' running (or switch MQTT Mode to 'Auto' or 'Client').";
 
                         if (MessageBox.Show(promptMessage, "MQTT Port Conflict", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                         {
@@ -186,5 +186,9 @@ namespace EltaTo
             public ulong ullAvailVirtual;
             public ulong ullAvailExtendedVirtual;
         }
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool GlobalMemoryStatusEx(ref MEMORYSTATUSEX lpBuffer);
     }
 }

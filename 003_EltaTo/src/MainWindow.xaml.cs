@@ -529,6 +529,7 @@ namespace EltaTo
                 if (pwdDialog.Password == correctPassword)
                 {
                     AdminModalOverlay.Visibility = Visibility.Visible;
+                    EnableSettingsNavigation();
                     // Settings reload after the overlay opens, so the admin view shows current
                     // database values.
                     LoadSettings();
