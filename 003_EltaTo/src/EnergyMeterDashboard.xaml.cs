@@ -25,6 +25,8 @@ public float Total_KVA { get; set; }
 public float Total_KWH { get; set; }
 public float Total_KVAH { get; set; }
 }
+// Where the energy readings come from: a physical meter on the bus, or simulated values
+public enum EnergyMode { Physical, Simulated }
 public partial class EnergyMeterDashboard : Window
 {
 private CancellationTokenSource? _cts;
