@@ -84,7 +84,6 @@ namespace EltaTo
 
             HistoryGrid.ItemsSource = PrintLogs;
             BareWireList.ItemsSource = BareWireSpools;
-            PrintLogs.CollectionChanged += (_, _) => EmptyStateOverlay.Visibility = PrintLogs.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             CsvDateConverter.OnCsvFixed += count => Dispatcher.BeginInvoke(new Action(() =>
             {
                 _dailyCsvFixedCount += count;
