@@ -140,6 +140,7 @@ namespace EltaTo
             _diagService = new DiagnosticsService();
             _mailer = new ReportMailer(_dbManager, _reportScheduler, _diagService);
             LoadRecentJobs();
+            _viewModel.RefreshStatsFromJobs();
 
             // The audit timer ticks well inside the schedule's shortest window (10 s); each tick
             // first reloads the typed config, so settings saved in the UI apply.
