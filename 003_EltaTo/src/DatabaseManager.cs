@@ -825,9 +825,6 @@ END";
                 if (spoolMap == null) return 0;
                 CsvMapping lineMap = mappings.FirstOrDefault(m => m.IsLineIdentifier);
                 CsvMapping dateMap = mappings.FirstOrDefault(m => string.Equals(m.ColumnName?.Trim(), "Date", StringComparison.OrdinalIgnoreCase));
-                // A data row carries every mapped column; shorter lines (such as "Start Date = ..."
-                // headers) are skipped.
-                int minFields = mappings.Max(m => m.ColumnIndex) + 1;
 
                 var rows = new List<string>();
                 // The machine may be writing the file, so it is opened with write sharing.
@@ -844,11 +841,10 @@ END";
                     foreach (string row in rows)
                     {
                         string[] fields = row.Split(',').Select(f => f.Trim()).ToArray();
-                        if (fields.Length < minFields) continue;
+                        // The "Start Date = ..." lines and the column header row are skipped.
+                        if (!PrintingRuleEngine.IsDataRow(fields, mappings)) continue;
 
                         string spoolId = fields[spoolMap.ColumnIndex];
-                        // The column header row holds the mapping's own name.
-                        if (spoolId.Length == 0 || string.Equals(spoolId, spoolMap.ColumnName, StringComparison.OrdinalIgnoreCase)) continue;
 
                         DateTime timestamp = date.Date;
                         if (dateMap != null && (!TryParseCsvDate(fields[dateMap.ColumnIndex], out timestamp) || timestamp.Date != date.Date)) continue;

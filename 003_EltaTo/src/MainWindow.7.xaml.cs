@@ -323,7 +323,7 @@ namespace EltaTo
             RulesGrid.Columns.Add(ButtonColumn("Delete", DeleteRuleBtn_Click));
             RulesExpander.Header = "Printing rules";
             RulesExpander.Margin = new Thickness(4, 8, 4, 4);
-            RulesExpander.Content = V(Row("Output when no rule matches", RuleDefaultOutputTxt), AddRuleBtn, RulesGrid);
+            RulesExpander.Content = V(Row("Rules output file", RuleDefaultOutputTxt), AddRuleBtn, RulesGrid);
             Overlay(AdminModalOverlay, Card(new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,

@@ -438,6 +438,10 @@ namespace EltaTo
         private long _readOffset;
         private IncrementalHash _readHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         private bool _fileReplaced;
+        // The lines handled in the watched file and in the file it last replaced: rows kept by
+        // the station's own rewrite of the file (the 08:00 drop) are not handled again.
+        private HashSet<string> _handledLines = new HashSet<string>();
+        private HashSet<string> _replacedLines = new HashSet<string>();
         private string _watchFilePath = "";
         private string _printerName = "";
         private string _template = "";
@@ -491,6 +495,8 @@ namespace EltaTo
                 _readOffset = 0;
                 _readHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 _fileReplaced = false;
+                _handledLines = new HashSet<string>();
+                _replacedLines = new HashSet<string>();
                 if (File.Exists(_watchFilePath)) ReadNewLines();
             }
 
@@ -583,6 +589,8 @@ namespace EltaTo
                     {
                         _readOffset = 0;
                         _readHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                        _replacedLines = _handledLines;
+                        _handledLines = new HashSet<string>();
                     }
                 }
 
@@ -603,7 +611,10 @@ namespace EltaTo
                 _readOffset += end + 1;
                 foreach (string line in text.Split('\n'))
                 {
-                    if (line.Trim().Length > 0) lines.Add(line.TrimEnd('\r'));
+                    string row = line.TrimEnd('\r');
+                    if (row.Trim().Length == 0) continue;
+                    _handledLines.Add(row);
+                    if (!_replacedLines.Contains(row)) lines.Add(row);
                 }
             }
             return lines;
@@ -626,6 +637,7 @@ namespace EltaTo
         private void ProcessRow(string line)
         {
             string[] fields = line.Split(',');
+            if (!IsDataRow(fields, _mappings)) return;
             CsvMapping spoolMap = _mappings.FirstOrDefault(m => m.IsSpoolIdentifier);
             CsvMapping lineMap = _mappings.FirstOrDefault(m => m.IsLineIdentifier);
             string spoolId = spoolMap != null ? FieldAt(fields, spoolMap.ColumnIndex) : "";
@@ -751,6 +763,20 @@ namespace EltaTo
         {
             string bareAlm = MappedField(fields, mappings, "BareALM");
             return double.TryParse(bareAlm, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) && value != 0;
+        }
+
+        /// <summary>
+        /// True for a data row of the watch CSV: it carries every mapped column, and its spool
+        /// field is neither empty nor the spool mapping's own column name. The "Start Date = ..."
+        /// lines and the column header row are not data rows.
+        /// </summary>
+        public static bool IsDataRow(string[] fields, IEnumerable<CsvMapping> mappings)
+        {
+            if (fields.Length < mappings.Select(m => m.ColumnIndex + 1).DefaultIfEmpty(0).Max()) return false;
+            CsvMapping spoolMap = mappings.FirstOrDefault(m => m.IsSpoolIdentifier);
+            if (spoolMap == null) return true;
+            string spoolId = FieldAt(fields, spoolMap.ColumnIndex);
+            return spoolId.Length > 0 && !string.Equals(spoolId, spoolMap.ColumnName, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

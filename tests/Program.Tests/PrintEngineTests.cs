@@ -1,3 +1,4 @@
+using System.Reflection;
 using EltaTo;
 
 namespace Program.Tests;
@@ -52,5 +53,44 @@ public class PrintEngineTests
         Assert.True(PrintingRuleEngine.IsBareWire("L03,SP-1,12.5,1".Split(','), Mappings));
         Assert.False(PrintingRuleEngine.IsBareWire("L03,SP-2,12.5,0.0".Split(','), Mappings));
         Assert.False(PrintingRuleEngine.IsBareWire("L03,SP-3,12.5,1".Split(','), Mappings.Take(3)));
+    }
+
+    [Fact]
+    public void Watch_file_rows_are_handled_once_through_the_0800_drop_and_date_fix()
+    {
+        string dir = Directory.CreateTempSubdirectory("watch").FullName;
+        try
+        {
+            string path = Path.Combine(dir, "watch.csv");
+            const string Tail = ",20,0,a,b,c,d,e,OP";
+            File.WriteAllText(path, "Start Date = 2026-12-14\nStop Date = 2026-12-14\nLine,SpoolId,Weight,BareALM,c4,c5,c6,c7,c8,Operator\n"
+                + "L01,SP-0101" + Tail + "\nL01,SP-0102" + Tail + "\nL01,broken\n");
+            // Only the engine's own settings are set: nothing listens on port 1, so its history
+            // rows are not saved and no line row is found.
+            var db = new DatabaseManager("Server=127.0.0.1,1;Database=ELVAZO_Print;Connect Timeout=1;TrustServerCertificate=True;");
+            var engine = new PrintingRuleEngine(db);
+            foreach (var (name, value) in new (string, object)[] { ("_watchFilePath", path), ("_mappings", Mappings) })
+                typeof(PrintingRuleEngine).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(engine, value);
+            var handled = new List<string>();
+            engine.OnPrintJobCompleted += (file, line, coil, spool, status, label) => handled.Add(spool);
+            void WatcherEvent() => typeof(PrintingRuleEngine).GetMethod("ProcessNewRows", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(engine, null);
+
+            WatcherEvent();
+            Assert.Equal(new[] { "SP-0101", "SP-0102" }, handled);
+
+            var service = new ElvalorService(db);
+            Assert.Equal(1, service.ExecuteAutoDropTypeCorrupted(path));
+            Assert.Equal(1, service.ExecuteCsvFix(path));
+            Assert.StartsWith("Start Date = 14/12/2026\nStop Date = 14/12/2026\n", File.ReadAllText(path).ReplaceLineEndings("\n"));
+            WatcherEvent();
+            File.AppendAllText(path, "L01,SP-0103" + Tail + "\n");
+            WatcherEvent();
+
+            Assert.Equal(new[] { "SP-0101", "SP-0102", "SP-0103" }, handled);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
     }
 }
