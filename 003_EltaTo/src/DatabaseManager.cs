@@ -1050,20 +1050,23 @@ END";
             return stats;
         }
 
-        /// <summary>Size of the Elvalor database and its drive (server from ElvalorDbServer); never throws.</summary>
+        /// <summary>
+        /// Size of the Elvalor database ("elvalor" when blank) and its drive (server from
+        /// ElvalorDbServer); never throws.
+        /// </summary>
         public DatabaseStorageInfo GetElvalorStorageInfo(string elvalorDb, string elvalorUser, string elvalorPass)
         {
+            string db = string.IsNullOrWhiteSpace(elvalorDb) ? "elvalor" : elvalorDb;
             try
             {
                 string server = ReadElvalorServer();
-                string db = elvalorDb ?? "";
                 return DatabaseStorageHelper.QueryDatabaseStorage(db,
                     MqttBroadcastManager.BuildElvalorConnectionString(server, "master", elvalorUser, elvalorPass),
                     MqttBroadcastManager.BuildElvalorConnectionString(server, db, elvalorUser, elvalorPass));
             }
             catch (Exception ex)
             {
-                return new DatabaseStorageInfo { DatabaseName = elvalorDb ?? "", IsConnected = false, StatusMessage = ex.Message };
+                return new DatabaseStorageInfo { DatabaseName = db, IsConnected = false, StatusMessage = ex.Message };
             }
         }
 
@@ -1102,7 +1105,7 @@ END";
             long elvalorDeleted = 0, elvazoDeleted = 0;
             try
             {
-                string elvalorDb = elvalorDbName ?? "";
+                string elvalorDb = string.IsNullOrWhiteSpace(elvalorDbName) ? "elvalor" : elvalorDbName;
                 if (elvalorRetentionDays < 1 || elvazoRetentionDays < 1)
                 {
                     // A retention of 0 days would delete every row, so the run stops before

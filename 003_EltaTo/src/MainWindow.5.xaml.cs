@@ -668,6 +668,10 @@ namespace EltaTo
                     {
                         try { await RunSilentDbCleanupAsync(); }
                         catch (Exception ex) { _error.Log("RunSilentDbCleanupAsync", ex.Message, ex); }
+                        // The SmartKatt LineStatus mirror is purged too, as RunDatabaseCleanupUI does;
+                        // a failure there changes nothing else.
+                        try { _smartKattManager?.RunNightlyCleanup(); }
+                        catch { }
                     }
                 });
 

@@ -81,6 +81,10 @@ namespace EltaTo
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             _dbManager = new DatabaseManager();
+            // A fresh install creates its database here, before any setting is read; only what is
+            // missing is created.
+            try { _dbManager.InitializeDatabaseSchema(); }
+            catch (Exception ex) { Console.WriteLine("Database not initialized: " + ex.Message); }
 
             HistoryGrid.ItemsSource = PrintLogs;
             BareWireList.ItemsSource = BareWireSpools;

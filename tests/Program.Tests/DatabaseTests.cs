@@ -62,6 +62,32 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void Cleanup_reads_a_blank_Elvalor_database_name_as_elvalor()
+    {
+        // Nothing listens on port 1 of the loopback, so the Elvalor server falls back to localhost,
+        // where a listener that hangs up at once stands in for a SQL Server that is not there.
+        var db = new DatabaseManager("Server=127.0.0.1,1;Database=ELVAZO_Print;Connect Timeout=1;TrustServerCertificate=True;");
+        var sql = new System.Net.Sockets.TcpListener(System.Net.IPAddress.IPv6Any, 1433);
+        sql.Server.DualMode = true;
+        sql.Start();
+        _ = Task.Run(async () => { while (true) (await sql.AcceptTcpClientAsync()).Close(); });
+        string marker = "Blank-" + Guid.NewGuid().ToString("N");
+        try
+        {
+            CleanupExecutionReport report = db.ExecuteDetailedCleanup(30, elvazoRetentionDays: 90, elvalorDbName: " ", elvalorUser: null, elvalorPass: null, triggerSource: marker);
+
+            Assert.Equal("elvalor", report.BeforeElvalor.DatabaseName);
+            Assert.DoesNotContain("invalid DB name", string.Join("\n", report.LogSteps));
+            string log = DatabaseStorageHelper.ReadRecentLogEntries(150);
+            Assert.Contains("Elvalor DB (elvalor)", log[log.IndexOf($"Trigger: {marker}")..]);
+        }
+        finally
+        {
+            sql.Stop();
+        }
+    }
+
+    [Fact]
     public void Cleanup_block_has_a_drive_change_line_only_when_the_free_space_changed()
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
