@@ -164,6 +164,7 @@ public sealed partial class MqttBroadcastManager
                 using var testClient = factory.CreateMqttClient();
                 var options = new MqttClientOptionsBuilder()
                     .WithTcpServer(brokerHost, brokerPort, AddressFamily.Unspecified)
+                    .WithProtocolVersion(MQTTnet.Formatter.MqttProtocolVersion.V311)
                     .WithClientId($"elvazo_print_test_{Guid.NewGuid():N}".Substring(0, 24));
 
                 if (!string.IsNullOrWhiteSpace(username))
@@ -172,7 +173,9 @@ public sealed partial class MqttBroadcastManager
                 }
 
                 using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(4));
-                await testClient.ConnectAsync(options.Build(), timeoutCts.Token);
+                var result = await testClient.ConnectAsync(options.Build(), timeoutCts.Token);
+                if (result.ResultCode != MqttClientConnectResultCode.Success)
+                    throw new InvalidOperationException($"Broker refused the connection: {result.ResultCode} {result.ReasonString}".TrimEnd());
                 await testClient.DisconnectAsync(cancellationToken: CancellationToken.None);
                 return (true, $"{prefixMsg} & MQTT Broker reachable at {brokerHost}:{brokerPort}!");
             }
@@ -518,6 +521,7 @@ public sealed partial class MqttBroadcastManager
         
         var options = new MqttClientOptionsBuilder()
             .WithTcpServer(host, port, AddressFamily.Unspecified)
+            .WithProtocolVersion(MQTTnet.Formatter.MqttProtocolVersion.V311)
             .WithClientId("elvazo_print_" + ctrlId)
             .WithWillTopic(prefix + "/health")
             .WithWillPayload(offline)
@@ -529,7 +533,9 @@ public sealed partial class MqttBroadcastManager
             options.WithCredentials(user, pass);
         }
 
-        await client.ConnectAsync(options.Build(), ct);
+        var result = await client.ConnectAsync(options.Build(), ct);
+        if (result.ResultCode != MqttClientConnectResultCode.Success)
+            throw new InvalidOperationException($"Broker refused the connection: {result.ResultCode} {result.ReasonString}".TrimEnd());
 
         if (_isListenOnly)
         {
