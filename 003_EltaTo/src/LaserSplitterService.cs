@@ -49,7 +49,6 @@ namespace EltaTo
         private readonly List<OutputRuntime> _outputs = new List<OutputRuntime>();
         private readonly List<Thread> _threads = new List<Thread>();
         private readonly ManualResetEvent _stopSignal = new ManualResetEvent(false);
-        private SerialPort _inputSerial;
         private volatile bool _running;
         private volatile string _inputStatus;
 
@@ -185,7 +184,6 @@ namespace EltaTo
         {
             List<Thread> threads;
             List<OutputRuntime> outputs;
-            SerialPort input;
             lock (_lock)
             {
                 _running = false;
@@ -193,14 +191,11 @@ namespace EltaTo
                 _threads.Clear();
                 outputs = _outputs.ToList();
                 _outputs.Clear();
-                input = _inputSerial;
-                _inputSerial = null;
                 foreach (var s in _states.Values) s.Online = false;
             }
             _stopSignal.Set();
 
             // Closing the ports and sockets ends the blocking reads and accepts of the worker threads.
-            input?.Dispose();
             foreach (var rt in outputs)
             {
                 rt.Listener?.Stop();
@@ -255,7 +250,7 @@ namespace EltaTo
                             lock (_lock)
                             {
                                 if (!_running) break;
-                                port = _inputSerial = new SerialPort(portName, baud, parity, 8, StopBits.One);
+                                port = new SerialPort(portName, baud, parity, 8, StopBits.One);
                             }
                             port.Open();
                             master = ModbusSerialMaster.CreateRtu(port);
