@@ -247,11 +247,7 @@ namespace EltaTo
                     {
                         try
                         {
-                            lock (_lock)
-                            {
-                                if (!_running) break;
-                                port = new SerialPort(portName, baud, parity, 8, StopBits.One);
-                            }
+                            port = new SerialPort(portName, baud, parity, 8, StopBits.One);
                             port.Open();
                             master = ModbusSerialMaster.CreateRtu(port);
                             master.Transport.ReadTimeout = Math.Max(200, intervalMs);
