@@ -49,6 +49,7 @@ namespace EltaTo
         private readonly List<OutputRuntime> _outputs = new List<OutputRuntime>();
         private readonly List<Thread> _threads = new List<Thread>();
         private readonly ManualResetEvent _stopSignal = new ManualResetEvent(false);
+        private SerialPort _inputSerial;
         private volatile bool _running;
         private volatile string _inputStatus;
 
@@ -184,6 +185,7 @@ namespace EltaTo
         {
             List<Thread> threads;
             List<OutputRuntime> outputs;
+            SerialPort input;
             lock (_lock)
             {
                 _running = false;
@@ -191,11 +193,14 @@ namespace EltaTo
                 _threads.Clear();
                 outputs = _outputs.ToList();
                 _outputs.Clear();
+                input = _inputSerial;
+                _inputSerial = null;
                 foreach (var s in _states.Values) s.Online = false;
             }
             _stopSignal.Set();
 
             // Closing the ports and sockets ends the blocking reads and accepts of the worker threads.
+            input?.Dispose();
             foreach (var rt in outputs)
             {
                 rt.Listener?.Stop();
@@ -247,8 +252,12 @@ namespace EltaTo
                     {
                         try
                         {
-                            port = new SerialPort(portName, baud, parity, 8, StopBits.One);
-                            port.Open();
+                            lock (_lock)
+                            {
+                                if (!_running) break;
+                                port = _inputSerial = new SerialPort(portName, baud, parity, 8, StopBits.One);
+                                port.Open();
+                            }
                             master = ModbusSerialMaster.CreateRtu(port);
                             master.Transport.ReadTimeout = Math.Max(200, intervalMs);
                             _inputStatus = $"Running: polling {portName} @ {baud} bps, {nodes.Count} micrometer(s)";
@@ -257,7 +266,7 @@ namespace EltaTo
                         {
                             if (!_running) break;
                             _inputStatus = $"Running, but input {portName} could not be opened: {ex.Message}";
-                            port?.Dispose();
+                            ReleaseInput(port);
                             port = null;
                         }
                     }
@@ -311,8 +320,19 @@ namespace EltaTo
             }
             finally
             {
-                port?.Dispose();
+                ReleaseInput(port);
             }
+        }
+
+        /// <summary>Disposes the input port unless Stop has taken it already: whichever takes it from the field disposes it.</summary>
+        private void ReleaseInput(SerialPort port)
+        {
+            lock (_lock)
+            {
+                if (port == null || _inputSerial != port) return;
+                _inputSerial = null;
+            }
+            port.Dispose();
         }
 
         // ----------------------------------------------------------------------

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using EltaTo;
 
@@ -111,6 +113,36 @@ public class LaserSplitterTests
             Assert.Equal(new byte[] { 0x84, 0x02 }, Request(stream, 1, 4, 1, 2)); // past RawY
         }
         finally { service.Stop(); }
+    }
+
+    [DllImport("libc")] static extern int posix_openpt(int flags);
+    [DllImport("libc")] static extern int grantpt(int fd);
+    [DllImport("libc")] static extern int unlockpt(int fd);
+    [DllImport("libc")] static extern IntPtr ptsname(int fd);
+    [DllImport("libc")] static extern int close(int fd);
+
+    [Fact]
+    public void Stop_ends_the_poll_thread_blocked_on_a_silent_input_port()
+    {
+        // A pseudo-terminal whose other end never answers stands in for a bus with a silent micrometer.
+        int master = posix_openpt(0x102); // O_RDWR | O_NOCTTY
+        Assert.True(master >= 0 && grantpt(master) == 0 && unlockpt(master) == 0);
+        var service = new LaserSplitterService();
+        try
+        {
+            service.Config.inputPort = Marshal.PtrToStringAnsi(ptsname(master))!;
+            service.Config.pollIntervalMs = 10_000;
+            service.Config.micrometers = new() { new() { slaveId = 3 } };
+            service.Config.outputPorts = new();
+            service.Start();
+            var threads = ((List<Thread>)typeof(LaserSplitterService).GetField("_threads", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!).ToList();
+            for (int i = 0; i < 100 && !service.StatusMessage.StartsWith("Running: polling"); i++) Thread.Sleep(50);
+            Assert.StartsWith("Running: polling", service.StatusMessage);
+
+            service.Stop();
+            Assert.DoesNotContain(threads, t => t.IsAlive);
+        }
+        finally { service.Stop(); close(master); }
     }
 
     [Fact]
