@@ -593,7 +593,11 @@ public sealed partial class MqttBroadcastManager
     {
         if (string.IsNullOrWhiteSpace(topic) || topic.StartsWith("$SYS", StringComparison.Ordinal)) return;
 
-        if (TryParseObject(payloadText, out var valObj))
+        // Health and meta go to their caches below; an empty payload removes a line
+        var topicParts = topic.Split('/');
+        bool isControllerInfo = topicParts.Length >= 3 && topicParts[0].Equals(ns, StringComparison.OrdinalIgnoreCase)
+            && (topicParts[2].Equals("health", StringComparison.OrdinalIgnoreCase) || topicParts[2].Equals("meta", StringComparison.OrdinalIgnoreCase));
+        if (!isControllerInfo && (TryParseObject(payloadText, out var valObj) || string.IsNullOrWhiteSpace(payloadText)))
         {
             var parts = topic.Split('/');
             string ctrlId = "elvazo-ch4";
@@ -632,7 +636,9 @@ public sealed partial class MqttBroadcastManager
 
             if (string.IsNullOrWhiteSpace(payloadText))
             {
-                _liveCache.TryRemove(lineKey, out _);
+                // The topic carries the line's sanitized name, the cache key the line from its payload
+                foreach (var key in _liveCache.Keys.Where(k => k.StartsWith(ctrlId + "::", StringComparison.Ordinal) && SanitizeTopicSegment(k.Substring(ctrlId.Length + 2)) == lineId))
+                    _liveCache.TryRemove(key, out _);
                 return;
             }
             
