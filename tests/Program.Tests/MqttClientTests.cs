@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using EltaTo;
@@ -11,15 +9,6 @@ namespace Program.Tests;
 
 public class MqttClientTests
 {
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static Task Call(MqttBroadcastManager manager, string method, params object[] args) =>
         (Task)typeof(MqttBroadcastManager).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(manager, args)!;
 
@@ -27,7 +16,7 @@ public class MqttClientTests
     public async Task Web_view_keeps_health_and_meta_apart_from_the_lines_and_drops_an_emptied_line()
     {
         // The run loop reads its settings from SQL Server, so the test starts the client, web view and publishing itself.
-        int brokerPort = FreePort(), webPort = FreePort();
+        int brokerPort = LaserSplitterTests.FreePort(), webPort = LaserSplitterTests.FreePort();
         using var server = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(brokerPort).Build());
         await server.StartAsync();
         var manager = new MqttBroadcastManager(null!);
@@ -59,7 +48,7 @@ public class MqttClientTests
     [Fact]
     public async Task Client_test_reports_a_refused_password_and_speaks_mqtt_311()
     {
-        int port = FreePort();
+        int port = LaserSplitterTests.FreePort();
 
         // A broker that speaks only MQTT 3.1.1 and checks user and password.
         using var server = new MqttServerFactory().CreateMqttServer(new MqttServerOptionsBuilder().WithDefaultEndpoint().WithDefaultEndpointPort(port).Build());
