@@ -594,12 +594,11 @@ public sealed partial class MqttBroadcastManager
         if (string.IsNullOrWhiteSpace(topic) || topic.StartsWith("$SYS", StringComparison.Ordinal)) return;
 
         // Health and meta go to their caches below; an empty payload removes a line
-        var topicParts = topic.Split('/');
-        bool isControllerInfo = topicParts.Length >= 3 && topicParts[0].Equals(ns, StringComparison.OrdinalIgnoreCase)
-            && (topicParts[2].Equals("health", StringComparison.OrdinalIgnoreCase) || topicParts[2].Equals("meta", StringComparison.OrdinalIgnoreCase));
+        var parts = topic.Split('/');
+        bool isControllerInfo = parts.Length >= 3 && parts[0].Equals(ns, StringComparison.OrdinalIgnoreCase)
+            && (parts[2].Equals("health", StringComparison.OrdinalIgnoreCase) || parts[2].Equals("meta", StringComparison.OrdinalIgnoreCase));
         if (!isControllerInfo && (TryParseObject(payloadText, out var valObj) || string.IsNullOrWhiteSpace(payloadText)))
         {
-            var parts = topic.Split('/');
             string ctrlId = "elvazo-ch4";
             string lineId = "";
 
@@ -662,7 +661,6 @@ public sealed partial class MqttBroadcastManager
         }
         else
         {
-            var parts = topic.Split('/');
             if (parts.Length >= 3 && parts[0].Equals(ns, StringComparison.OrdinalIgnoreCase))
             {
                 string ctrlId = parts[1];
