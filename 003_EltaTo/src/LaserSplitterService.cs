@@ -252,10 +252,11 @@ namespace EltaTo
                     {
                         try
                         {
+                            // A request written while Stop closes the port can wait for ever without a write timeout.
                             lock (_lock)
                             {
                                 if (!_running) break;
-                                port = _inputSerial = new SerialPort(portName, baud, parity, 8, StopBits.One);
+                                port = _inputSerial = new SerialPort(portName, baud, parity, 8, StopBits.One) { WriteTimeout = 200 };
                                 port.Open();
                             }
                             master = ModbusSerialMaster.CreateRtu(port);
