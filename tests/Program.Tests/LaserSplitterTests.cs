@@ -48,7 +48,8 @@ public class LaserSplitterTests
             service.Start();
             using (var client = Connect(port))
             {
-                var line = new StreamReader(client.GetStream()).ReadLine()!;
+                var reader = new StreamReader(client.GetStream());
+                var line = reader.ReadLine()!;
                 var readings = JsonDocument.Parse(line).RootElement;
                 Assert.Equal(2, readings.GetArrayLength());
                 var second = readings[1];
@@ -58,6 +59,7 @@ public class LaserSplitterTests
                 Assert.InRange(second.GetProperty("y").GetDouble(), 1.18, 1.22);
                 Assert.True(second.GetProperty("online").GetBoolean());
                 Assert.Equal(1, service.ConnectedTcpClients);
+                reader.ReadLine(); // each line is counted before the next one is written
             }
             var live = service.GetLiveReadings();
             Assert.Equal(new[] { 1, 2 }, live.Select(r => r.SlaveId));
@@ -138,6 +140,7 @@ public class LaserSplitterTests
             var threads = ((List<Thread>)typeof(LaserSplitterService).GetField("_threads", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service)!).ToList();
             for (int i = 0; i < 100 && !service.StatusMessage.StartsWith("Running: polling"); i++) Thread.Sleep(50);
             Assert.StartsWith("Running: polling", service.StatusMessage);
+            Thread.Sleep(200); // the request goes out, so Stop finds the poll thread waiting for the answer
 
             service.Stop();
             Assert.DoesNotContain(threads, t => t.IsAlive);
