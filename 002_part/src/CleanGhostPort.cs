@@ -98,11 +98,10 @@ public class CleanGhostPort
             {
                 Console.WriteLine("[CleanGhostPort] Unlinking " + p + " -> " + targetPath);
                 uint flags = DDD_REMOVE_DEFINITION | DDD_EXACT_MATCH_ON_REMOVE;
-                // Removes only the definition whose target equals targetPath. The next call then
-                // drops whatever definition is left on top for the name, so a port stacked more
-                // than once loses its two newest mappings.
+                // Removes only the definitions whose target equals targetPath, twice for a ghost
+                // stacked twice; a mapping underneath with another target stays.
                 DefineDosDevice(flags, p, targetPath);
-                DefineDosDevice(DDD_REMOVE_DEFINITION, p, null);
+                DefineDosDevice(flags, p, targetPath);
             }
         }
     }
@@ -165,10 +164,10 @@ public class CleanGhostPort
             {
                 if (key != null)
                 {
-                    // These two device values are deleted every time, whatever the target list or
-                    // the protected set holds.
-                    key.DeleteValue(@"\Device\USBSER000", false);
-                    key.DeleteValue(@"\Device\USBSER001", false);
+                    // These two device values are deleted whatever the target list holds, unless
+                    // they name a protected physical port.
+                    if (!_physicalPorts.Contains(((key.GetValue(@"\Device\USBSER000") as string) ?? "").Trim())) key.DeleteValue(@"\Device\USBSER000", false);
+                    if (!_physicalPorts.Contains(((key.GetValue(@"\Device\USBSER001") as string) ?? "").Trim())) key.DeleteValue(@"\Device\USBSER001", false);
 
                     HashSet<string> targetPorts = new HashSet<string>(ports, StringComparer.OrdinalIgnoreCase);
                     string[] valueNames = key.GetValueNames();
@@ -218,7 +217,10 @@ public class CleanGhostPort
                 }
             }
         }
-        catch { }
+        catch (Exception e)
+        {
+            Console.WriteLine("[CleanGhostPort] SERIALCOMM warning: " + e.Message);
+        }
     }
 
     public static int Main(string[] args)
