@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
@@ -140,7 +141,7 @@ namespace EltaTo
                     if (fileInfo.Length > 1024 * 1024) return false; // 略過大檔
 
                     string content;
-                    using (var reader = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    using (var reader = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.Latin1, false))
                     {
                         content = await reader.ReadToEndAsync();
                     }
@@ -162,9 +163,11 @@ namespace EltaTo
                     // left, so the next pass returns false and writes nothing.
                     if (changed)
                     {
-                        // Open without truncation is enough because yyyy-MM-dd and dd/MM/yyyy are
-                        // both 10 characters, so the rewritten text keeps its length.
-                        using (var writer = new StreamWriter(new FileStream(filePath, FileMode.Open, FileAccess.Write, FileShare.None)))
+                        // Open without truncation is enough: Latin-1 gives one character per byte
+                        // both ways, so every byte but the dates' is written back as read (a BOM
+                        // and any code page included), and yyyy-MM-dd and dd/MM/yyyy are both 10
+                        // characters, so the rewritten text keeps its length.
+                        using (var writer = new StreamWriter(new FileStream(filePath, FileMode.Open, FileAccess.Write, FileShare.None), Encoding.Latin1))
                         {
                             await writer.WriteAsync(newContent);
                         }

@@ -21,10 +21,15 @@ public class DatabaseTests
             string large = Path.Combine(dir, "large.csv");
             string largeText = "Start Date = 2024-12-25\n" + new string('x', 1024 * 1024);
             File.WriteAllText(large, largeText);
+            // A UTF-8 BOM, UTF-8 text and a Windows-1252 byte come back as they were.
+            string encoded = Path.Combine(dir, "encoded.csv");
+            byte[] Bytes(string date) => [0xEF, 0xBB, 0xBF, .. "Start Date = "u8, .. System.Text.Encoding.ASCII.GetBytes(date), .. "\nM\u00fcller \u00e9"u8, 0xE9];
+            File.WriteAllBytes(encoded, Bytes("2024-12-25"));
 
             int converted = await CsvDateConverter.ScanExistingFilesAsync(dir);
 
-            Assert.Equal(1, converted);
+            Assert.Equal(2, converted);
+            Assert.Equal(Bytes("25/12/2024"), File.ReadAllBytes(encoded));
             Assert.Equal("Start Date = 25/12/2024\nStop Date = 26/12/2024\nSPOOL,LINE\n", File.ReadAllText(dated));
             Assert.Equal("Date,2024-12-25\n", File.ReadAllText(other));
             Assert.Equal(largeText, File.ReadAllText(large));

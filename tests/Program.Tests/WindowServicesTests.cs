@@ -15,13 +15,15 @@ public class WindowServicesTests
             "LABEL,SSCC,WO3,1,2,3",
             "corrupted"
         });
+        // A row in a Windows code page comes back byte for byte.
+        File.AppendAllText(path, "WO4,MOD\u00c9LE,1,2,3,4\n", System.Text.Encoding.Latin1);
         try
         {
             var service = new ElvalorService(null!);
 
             Assert.Equal(2, service.ExecuteAutoDropTypeCorrupted(path));
             Assert.Equal(1, service.ExecuteCsvFix(path));
-            Assert.Equal(new[] { "WO1,MODEL,1,2,3,Start Date = 10/12/2024", "", "LABEL,SSCC,WO3,1,2,3" }, File.ReadAllLines(path));
+            Assert.Equal(new[] { "WO1,MODEL,1,2,3,Start Date = 10/12/2024", "", "LABEL,SSCC,WO3,1,2,3", "WO4,MOD\u00c9LE,1,2,3,4" }, File.ReadAllLines(path, System.Text.Encoding.Latin1));
             // Nothing left to drop or fix.
             Assert.Equal(0, service.ExecuteAutoDropTypeCorrupted(path));
             Assert.Equal(0, service.ExecuteCsvFix(path));
