@@ -19,6 +19,8 @@ namespace EltaTo
         private System.Timers.Timer _timer;
         private DatabaseManager _db;
         private string _lastRunDay = "";
+        // 1 while a tick is checking or sending, so a slow send is not started again by the next tick.
+        private int _checking;
 
         public ReportScheduler(DatabaseManager db)
         {
@@ -40,10 +42,12 @@ namespace EltaTo
 
         /// <summary>
         /// Runs on a thread-pool thread because this is a System.Timers.Timer. All exceptions are
-        /// swallowed and only written to the console so that the timer keeps firing.
+        /// swallowed and only written to the console so that the timer keeps firing. A tick that
+        /// finds the previous one still running returns at once.
         /// </summary>
         private void CheckSchedule(object sender, System.Timers.ElapsedEventArgs e)
         {
+            if (System.Threading.Interlocked.Exchange(ref _checking, 1) == 1) return;
             try 
             {
                 var config = _db.GetGlobalConfig();
@@ -110,9 +114,8 @@ namespace EltaTo
                 if (shouldSend)
                 {
                     SendReport(config, reportTitle, repStart, repEnd);
-                    // The marker is written only after SendReport returns. SendReport catches its
-                    // own errors, so a failed send still records the marker and is not retried in
-                    // the remaining minutes.
+                    // The marker is written only after SendReport returns. A failed send throws, so
+                    // no marker is recorded and the next tick in the window tries again.
                     _db.UpdateLastReportSent(lastSent);
                 }
             }
@@ -120,14 +123,19 @@ namespace EltaTo
             {
                 Console.WriteLine("Scheduler error: " + ex.Message);
             }
+            finally
+            {
+                _checking = 0;
+            }
         }
 
         /// <summary>
         /// Builds the PDF, writes it to the temp folder, and mails it with an HTML summary. Every
-        /// failure is caught and logged, so callers cannot tell whether the mail went out.
+        /// failure is logged and thrown on to the caller; the temp file is deleted either way.
         /// </summary>
         public void SendReport(Dictionary<string, string> config, string title, DateTime start, DateTime end)
         {
+            string tempPath = null;
             try
             {
                 string elvalorServer = config.ContainsKey("ElvalorDbServer") && !string.IsNullOrWhiteSpace(config["ElvalorDbServer"]) ? config["ElvalorDbServer"] : "localhost";
@@ -149,7 +157,7 @@ namespace EltaTo
 
                 // Save PDF to temp file
                 string fileName = $"ELVAZO_Report_{DateTime.Now:yyyyMMdd_HHmm}.pdf";
-                string tempPath = Path.Combine(Path.GetTempPath(), fileName);
+                tempPath = Path.Combine(Path.GetTempPath(), fileName);
                 File.WriteAllBytes(tempPath, pdfBytes);
 
                 // Email Settings
@@ -165,8 +173,7 @@ namespace EltaTo
                     ? config["ReportEmails"] : (config.ContainsKey("SmtpTo") ? config["SmtpTo"] : "");
 
                 // With no SMTP host or no recipients this returns before sending. The PDF is still
-                // built, the temp file is left behind, and the caller still records the slot as
-                // sent.
+                // built, and the caller still records the slot as sent.
                 if (string.IsNullOrEmpty(host) || string.IsNullOrEmpty(to)) return;
 
                 using (SmtpClient smtp = new SmtpClient(host, port))
@@ -257,14 +264,16 @@ namespace EltaTo
                         smtp.Send(message);
                     }
                 }
-                
-                // Cleanup is best effort. If an exception is thrown earlier, this line is skipped
-                // and the temp file stays.
-                try { File.Delete(tempPath); } catch { }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Error sending report: " + ex.Message);
+                throw;
+            }
+            finally
+            {
+                // Cleanup is best effort, on every path once the file has a name.
+                if (tempPath != null) try { File.Delete(tempPath); } catch { }
             }
         }
     }

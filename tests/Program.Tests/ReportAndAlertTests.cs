@@ -30,6 +30,11 @@ public class ReportAndAlertTests
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
         Assert.Equal("Daily Production Report (24 Hours)", doc.Info.Title);
         Assert.True(doc.PageCount >= 2, $"60 bare-wire rows on {doc.PageCount} page(s)");
+
+        // A report that cannot be built (the Elvalor name is no SQL name) fails to its caller, which then records no slot as sent.
+        var scheduler = new ReportScheduler(new DatabaseManager("Server=127.0.0.1,1;Database=ELVAZO_Print;TrustServerCertificate=True;"));
+        var config = new Dictionary<string, string> { ["ElvalorDbName"] = "Elvalor-2025", ["SmtpHost"] = "127.0.0.1", ["ReportEmails"] = "qa@example.com" };
+        Assert.ThrowsAny<Exception>(() => scheduler.SendReport(config, "Daily Production Report (24 Hours)", DateTime.Today.AddDays(-1), DateTime.Today));
     }
 
     static QualityMonitorService Monitor(params QualityAlertRule[] rules)
