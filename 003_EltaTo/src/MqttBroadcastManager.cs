@@ -493,7 +493,8 @@ public sealed partial class MqttBroadcastManager
             return Task.CompletedTask;
         };
 
-        await server.StartAsync();
+        try { await server.StartAsync(); }
+        catch { server.Dispose(); throw; }
         _mqttServer = server;
         SetState("Built-in Broker Active", "#27AE60", "Built-in Broker", $"0.0.0.0:{port}", "None");
     }
@@ -533,33 +534,42 @@ public sealed partial class MqttBroadcastManager
             options.WithCredentials(user, pass);
         }
 
-        var result = await client.ConnectAsync(options.Build(), ct);
-        if (result.ResultCode != MqttClientConnectResultCode.Success)
-            throw new InvalidOperationException($"Broker refused the connection: {result.ResultCode} {result.ReasonString}".TrimEnd());
-
-        if (_isListenOnly)
+        // A failed attempt disposes its client; the run loop creates a new one on its retry.
+        try
         {
-            await client.SubscribeAsync("#", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce, ct);
+            var result = await client.ConnectAsync(options.Build(), ct);
+            if (result.ResultCode != MqttClientConnectResultCode.Success)
+                throw new InvalidOperationException($"Broker refused the connection: {result.ResultCode} {result.ReasonString}".TrimEnd());
+
+            if (_isListenOnly)
+            {
+                await client.SubscribeAsync("#", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce, ct);
+            }
+            else
+            {
+                await client.SubscribeAsync(ns + "/#", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce, ct);
+            }
+
+            var onlinePayload = new JsonObject
+            {
+                ["controller_id"] = ctrlId,
+                ["controller_type"] = ctrlType,
+                ["status"] = "online",
+                ["timestamp"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz")
+            }.ToJsonString();
+
+            await client.PublishAsync(new MqttApplicationMessageBuilder()
+                .WithTopic(prefix + "/health")
+                .WithPayload(onlinePayload)
+                .WithQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
+                .WithRetainFlag(true)
+                .Build(), ct);
         }
-        else
+        catch
         {
-            await client.SubscribeAsync(ns + "/#", MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce, ct);
+            client.Dispose();
+            throw;
         }
-
-        var onlinePayload = new JsonObject
-        {
-            ["controller_id"] = ctrlId,
-            ["controller_type"] = ctrlType,
-            ["status"] = "online",
-            ["timestamp"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz")
-        }.ToJsonString();
-
-        await client.PublishAsync(new MqttApplicationMessageBuilder()
-            .WithTopic(prefix + "/health")
-            .WithPayload(onlinePayload)
-            .WithQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
-            .WithRetainFlag(true)
-            .Build(), ct);
 
         _mqttClient = client;
         SetState("Connected & Broadcasting", "#27AE60", "Client", $"{host}:{port}", "None");
@@ -709,9 +719,10 @@ public sealed partial class MqttBroadcastManager
     {
         while (listener.IsListening && !ct.IsCancellationRequested)
         {
+            HttpListenerContext ctx = null;
             try
             {
-                var ctx = await listener.GetContextAsync();
+                ctx = await listener.GetContextAsync();
                 string path = ctx.Request.Url?.AbsolutePath ?? "/";
                 if (path.Equals("/api/snapshot", StringComparison.OrdinalIgnoreCase))
                 {
@@ -745,6 +756,8 @@ public sealed partial class MqttBroadcastManager
             }
             catch
             {
+                // A response left open by a failed write is aborted, which releases it.
+                ctx?.Response.Abort();
                 if (ct.IsCancellationRequested) break;
             }
         }
