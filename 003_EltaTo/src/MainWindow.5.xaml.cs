@@ -426,10 +426,9 @@ namespace EltaTo
                         {
                             // รูปแบบย่อ: WO|MODEL|X|Y|W|L, LABEL|SSCC|Lot|Pkg|WO|MODEL|INCH|INCHY|RUN|RUNY|CHANGE|CHANGEY, หรือ RAW
                             var span = row;
-                            // The split stops at 6 parts, so anything after the fifth comma,
-                            // commas included, stays in parts[5]. For example, "A,B,1,2,3,x,y"
-                            // gives parts[5] = "x,y".
-                            var parts = span.Split(',', 6, StringSplitOptions.TrimEntries);
+                            // Every comma splits, so a row with LABEL in parts[5] reaches the
+                            // extended branch and its offset fields.
+                            var parts = span.Split(',', StringSplitOptions.TrimEntries);
 
                             // A LABEL row has the marker in its first field. It maps to WO =
                             // parts[2], barcode = parts[1], and the size text built from
@@ -446,7 +445,7 @@ namespace EltaTo
                                 var run = 0.0; var runY = 0.0;
                                 var change = 0.0; var changeY = 0.0;
 
-                                if (parts.Length >= 12)
+                                if (parts.Length >= 15)
                                 {
                                     inch = TryParseDouble(parts[7]);
                                     inchY = TryParseDouble(parts[8]);
