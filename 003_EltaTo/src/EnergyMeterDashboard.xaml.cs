@@ -371,6 +371,9 @@ private async Task PollMeterAsync(CancellationToken token)
                     ValKw.Text = kw_total.ToString("N2");
                     ValKva.Text = kva_total.ToString("N2");
                     LastUpdateTxt.Text = "Last Update: " + DateTime.Now.ToString("HH:mm:ss");
+                    // A good cycle after an error clears the retrying status.
+                    StatusTxt.Text = "Status: Polling";
+                    StatusTxt.Foreground = new SolidColorBrush(Color.FromRgb(46, 204, 113));
 
                     // Add to grid and maintain size
                     EnergyLogs.Insert(0, new EnergyLogData {

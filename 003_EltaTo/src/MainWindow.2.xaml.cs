@@ -302,12 +302,13 @@ namespace EltaTo
                 _dbManager.UpdateRuleDefaultOutput(RuleDefaultOutputTxt?.Text?.Trim() ?? "");
 
                 // Restart engine to apply new settings
+                string engineError = null;
                 try
                 {
                     _engine?.Stop();
                     _engine?.Start();
                 }
-                catch { }
+                catch (Exception ex) { engineError = ex.Message; }
 
                 // Restart Report Scheduler
                 try
@@ -335,7 +336,10 @@ namespace EltaTo
                     try { CsvDateConverter.Stop(); } catch { }
                 }
 
-                System.Windows.MessageBox.Show("Settings saved successfully.", "Success", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                if (engineError != null)
+                    System.Windows.MessageBox.Show("Settings saved, but the print engine could not be restarted: " + engineError, "Warning", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                else
+                    System.Windows.MessageBox.Show("Settings saved successfully.", "Success", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             }
             catch (Exception ex)
             {
@@ -394,11 +398,11 @@ namespace EltaTo
                 // SmtpClient.Send blocks, so it runs on a worker thread.
                 await System.Threading.Tasks.Task.Run(() =>
                 {
-                    System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(host, port);
+                    using System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(host, port);
                     client.Credentials = new System.Net.NetworkCredential(user, pass);
                     client.EnableSsl = useTls;
 
-                    System.Net.Mail.MailMessage mail = new System.Net.Mail.MailMessage(
+                    using System.Net.Mail.MailMessage mail = new System.Net.Mail.MailMessage(
                         new System.Net.Mail.MailAddress(string.IsNullOrEmpty(fromEmail) ? user : fromEmail, string.IsNullOrEmpty(fromName) ? "ELVAZO Dashboard" : fromName),
                         new System.Net.Mail.MailAddress(to));
                     mail.Subject = "ELVAZO-Print Station - Test Email";

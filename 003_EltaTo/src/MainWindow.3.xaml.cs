@@ -605,6 +605,8 @@ namespace EltaTo
             // declines registration.
             _splitterService.SaveConfig(cfg);
 
+            // The setup below may stop the splitter; it is restarted afterwards if it was running.
+            bool wasRunning = _splitterService.IsRunning;
             if (needsRegistration)
             {
                 string message = $"Virtual COM Port '{outPort}' is not currently detected in Windows Device Manager.\n\n" +
@@ -631,7 +633,7 @@ namespace EltaTo
                 }
             }
 
-            if (_splitterService.IsRunning)
+            if (wasRunning)
             {
                 _splitterService.Stop();
                 _splitterService.Start();

@@ -313,7 +313,7 @@ namespace EltaTo
             _splitterService.SaveConfig(config);
             // Config is saved before elevated setup so the stored targets match what gets
             // registered.
-            LaserSplitterService.SetupVirtualComPortsElevated(config.outputPorts);
+            bool registered = LaserSplitterService.SetupVirtualComPortsElevated(config.outputPorts);
 
             // Allow OS driver some time to expose ports
             System.Threading.Thread.Sleep(2000);
@@ -323,6 +323,15 @@ namespace EltaTo
 
             SplitterScanPorts_Click(sender, e);
             RefreshSplitterUi();
+
+            if (!registered)
+            {
+                System.Windows.MessageBox.Show(
+                    "The splitter configuration was saved and the splitter restarted, but the virtual COM ports could not be registered " +
+                    "(the administrator prompt was declined or com0com's setupc failed or is missing).",
+                    "Splitter Configuration Incomplete", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             var serialOutputs = config.outputPorts.Where(x => x.type == "COM_SERIAL").ToList();
             var serialLines = string.Join("\n", serialOutputs.Select(o => $"   • Virtual Pair: {o.targetPort} <-> {o.internalPort} ({o.label})"));

@@ -186,7 +186,7 @@ Time: {DateTime.Now:yyyy-MM-dd HH:mm:ss}
 PC Name: {Environment.MachineName}
 Windows User: {Environment.UserName}
 ";
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 mail.From = new MailAddress(fromEmail, fromName);
 
                 // Recipients can be separated by commas, semicolons or a mix. Empty pieces are
@@ -367,8 +367,7 @@ Windows User: {Environment.UserName}
 
         private void RunDatabaseCleanupUI(bool showSuccessMsg = false)
         {
-            // 90 is only a starting value. TryParse overwrites it with 0 when the text is not a
-            // number, so invalid input gives a retention of 0 days rather than 90.
+            // Text that is not a number keeps the default of 90 days.
             int elvalorRetention = 90;
             string elvalorDb = "";
             string elvalorUser = "";
@@ -382,7 +381,7 @@ Windows User: {Environment.UserName}
                 CleanupStatusTxt.Text = "Cleaning & shrinking in progress...";
                 CleanupStatusDot.Fill = new SolidColorBrush(Colors.Orange);
                 
-                int.TryParse(ElvalorRetentionDaysTxt.Text, out elvalorRetention);
+                elvalorRetention = int.TryParse(ElvalorRetentionDaysTxt.Text, out int days) ? days : 90;
                 elvalorDb = ElvalorDbNameTxt?.Text;
                 elvalorUser = ElvalorDbUserTxt?.Text;
                 elvalorPass = ElvalorDbPassTxt?.Text;

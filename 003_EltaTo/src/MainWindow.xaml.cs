@@ -293,9 +293,11 @@ namespace EltaTo
                 // Load Line Filter Options
                 LoadDistinctLines();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Suppress on startup as DB may not be initialized
+                // Suppress on startup (before the engine exists) as DB may not be reachable yet;
+                // later loads, after the admin password, tell the user.
+                if (_engine != null) MessageBox.Show("Settings could not be loaded: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

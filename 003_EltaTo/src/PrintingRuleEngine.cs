@@ -402,7 +402,7 @@ namespace EltaTo
                 }
                 // UseShellExecute lets the shell choose whatever program is associated with .log
                 // files, without naming a viewer.
-                new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo { FileName = path, UseShellExecute = true } }.Start();
+                using (var viewer = new System.Diagnostics.Process { StartInfo = new System.Diagnostics.ProcessStartInfo { FileName = path, UseShellExecute = true } }) viewer.Start();
             }
             catch (Exception ex)
             {
