@@ -166,8 +166,10 @@ public class CleanGhostPort
                 {
                     // These two device values are deleted whatever the target list holds, unless
                     // they name a protected physical port.
-                    if (!_physicalPorts.Contains(((key.GetValue(@"\Device\USBSER000") as string) ?? "").Trim())) key.DeleteValue(@"\Device\USBSER000", false);
-                    if (!_physicalPorts.Contains(((key.GetValue(@"\Device\USBSER001") as string) ?? "").Trim())) key.DeleteValue(@"\Device\USBSER001", false);
+                    foreach (string usbSer in new[] { @"\Device\USBSER000", @"\Device\USBSER001" })
+                    {
+                        if (!_physicalPorts.Contains(((key.GetValue(usbSer) as string) ?? "").Trim())) key.DeleteValue(usbSer, false);
+                    }
 
                     HashSet<string> targetPorts = new HashSet<string>(ports, StringComparer.OrdinalIgnoreCase);
                     string[] valueNames = key.GetValueNames();
