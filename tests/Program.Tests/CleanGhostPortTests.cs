@@ -38,7 +38,7 @@ public class CleanGhostPortTests
         File.WriteAllText(DosTable, "COM3\t\\Device\\com0com10\nCOM8\t\\Device\\Serial8\nCOM23\t\\Device\\com0com20\t\\Device\\Serial1\n");
 
         var env = new Dictionary<string, string> { ["MONO_REGISTRY_PATH"] = _dir, ["KERNEL32_DOS_DEVICES"] = DosTable };
-        return MonoRun.Run(MonoRun.Built("002_part", "CleanGhostPort.exe"), args, env);
+        return MonoRun.Run(MonoRun.Built("CleanGhostPort", "CleanGhostPort.exe"), args, env);
     }
 
     static bool Bit(byte[] db, int port) => (db[(port - 1) / 8] & (1 << ((port - 1) % 8))) != 0;

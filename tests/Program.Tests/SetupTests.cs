@@ -12,7 +12,7 @@ public class SetupTests
             ["TMPDIR"] = tmp,
         };
 
-        var (exit, output) = MonoRun.Run(MonoRun.Built("001_ZenbeRel", "ZenbeRel.exe"), [], env);
+        var (exit, output) = MonoRun.Run(MonoRun.Built("ZenbeRel", "ZenbeRel.exe"), [], env);
 
         Assert.Equal(0, exit);
         Assert.Contains("[1/3] Extracting setup package", output);
