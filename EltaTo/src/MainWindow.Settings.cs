@@ -241,9 +241,9 @@ namespace EltaTo
             {
                 // Unlike the retention boxes further down, these three values take any integer,
                 // including zero or negatives, when they parse.
-                int days = int.TryParse(RetentionDaysTxt?.Text, out int out_days) ? out_days : 30;
-                int modbusInterval = int.TryParse(EnergyIntervalTxt?.Text, out int out_interval) ? out_interval : 5000;
-                int modbusSlaveId = int.TryParse(EnergySlaveIdTxt?.Text, out int out_slaveId) ? out_slaveId : 1;
+                int days = int.TryParse(RetentionDaysTxt?.Text, out int parsedDays) ? parsedDays : 30;
+                int modbusInterval = int.TryParse(EnergyIntervalTxt?.Text, out int parsedInterval) ? parsedInterval : 5000;
+                int modbusSlaveId = int.TryParse(EnergySlaveIdTxt?.Text, out int parsedSlaveId) ? parsedSlaveId : 1;
                 bool autoStart = AutoStartChk?.IsChecked ?? false;
                 // The Run registry entry is written before the database save, so it changes even
                 // if a later step throws.
@@ -379,7 +379,7 @@ namespace EltaTo
             {
                 string host = SmtpHostTxt.Text.Trim();
                 // A port that does not parse falls back to 587.
-                int port = int.TryParse(SmtpPortTxt.Text.Trim(), out int out_port) ? out_port : 587;
+                int port = int.TryParse(SmtpPortTxt.Text.Trim(), out int parsedPort) ? parsedPort : 587;
                 string user = SmtpUserTxt.Text.Trim();
                 string pass = SmtpPassTxt.Text.Trim();
                 string to = SmtpToTxt.Text.Trim();
