@@ -559,24 +559,24 @@ namespace EltaTo
             if (!IsLoaded) return;
             if (EnergyModelCombo.SelectedItem is ComboBoxItem selectedItem)
             {
-                var val = selectedItem.Content.ToString();
-                if (val == "Selec MFM383A-C")
+                var model = selectedItem.Content.ToString();
+                if (model == "Selec MFM383A-C")
                 {
                     // The seven register addresses and the word-order string are fixed for each
                     // meter model. A model name not listed here saves nothing.
-                    _dbManager.UpdateEnergyMeterConfig(val, 30006, 30014, 30022, 30042, 30044, 30060, 30064, "WordSwap");
+                    _dbManager.UpdateEnergyMeterConfig(model, 30006, 30014, 30022, 30042, 30044, 30060, 30064, "WordSwap");
                 }
-                else if (val == "Elmeasure LG+ 5310")
+                else if (model == "Elmeasure LG+ 5310")
                 {
-                    _dbManager.UpdateEnergyMeterConfig(val, 101, 103, 113, 127, 129, 145, 147, "BigEndian");
+                    _dbManager.UpdateEnergyMeterConfig(model, 101, 103, 113, 127, 129, 145, 147, "BigEndian");
                 }
-                else if (val == "Schneider EM6400")
+                else if (model == "Schneider EM6400")
                 {
-                    _dbManager.UpdateEnergyMeterConfig(val, 3020, 3026, 3010, 3054, 3060, 3204, 3206, "LittleEndian");
+                    _dbManager.UpdateEnergyMeterConfig(model, 3020, 3026, 3010, 3054, 3060, 3204, 3206, "LittleEndian");
                 }
-                else if (val == "Multispan MFM")
+                else if (model == "Multispan MFM")
                 {
-                    _dbManager.UpdateEnergyMeterConfig(val, 100, 108, 114, 130, 132, 140, 142, "WordSwap");
+                    _dbManager.UpdateEnergyMeterConfig(model, 100, 108, 114, 130, 132, 140, 142, "WordSwap");
                 }
             }
         }
