@@ -461,8 +461,7 @@ namespace EltaTo
                         Password = dbPass,
                         TrustServerCertificate = true
                     };
-                    string connStr = connBuilder.ConnectionString;
-                    using (Microsoft.Data.SqlClient.SqlConnection conn = new Microsoft.Data.SqlClient.SqlConnection(connStr))
+                    using (Microsoft.Data.SqlClient.SqlConnection conn = new Microsoft.Data.SqlClient.SqlConnection(connBuilder.ConnectionString))
                     {
                         conn.Open();
                         // Only the newest transaction time is read, so the test report covers the
