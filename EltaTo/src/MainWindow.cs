@@ -636,12 +636,12 @@ Windows User: {Environment.UserName}
                 BannerMqttWave1.Opacity = isRunning ? (messageArrived && _mqttPulseStep ? 1.0 : 0.75) : 0.25;
                 BannerMqttWave2.Opacity = isRunning ? (messageArrived && !_mqttPulseStep ? 1.0 : 0.55) : 0.15;
 
-                string cnt = snap.IsListenOnly ? $"Received: {snap.MessagesReceived}" : $"Sent: {snap.MessagesSent}";
+                string countText = snap.IsListenOnly ? $"Received: {snap.MessagesReceived}" : $"Sent: {snap.MessagesSent}";
                 BannerMqttPill.ToolTip =
                     $"MQTT: {snap.StateText}\n" +
                     $"Mode: {snap.ActiveModeText}\n" +
                     $"Endpoint: {snap.EndpointText}\n" +
-                    $"Lines: {snap.LinesCount} | {cnt}\n" +
+                    $"Lines: {snap.LinesCount} | {countText}\n" +
                     $"Last: {snap.LastPublishText}\n" +
                     $"Error: {snap.LastError}";
             }
