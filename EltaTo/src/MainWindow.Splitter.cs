@@ -170,21 +170,21 @@ namespace EltaTo
                         // CPU colours are red at 60% or above, amber at 25% or above, and blue
                         // otherwise.
                         string cpuStroke = totalCpuPct >= 60.0 ? "#DC2626" : (totalCpuPct >= 25.0 ? "#D97706" : "#2563EB");
-                        string cpuText_color = totalCpuPct >= 60.0 ? "#991B1B" : (totalCpuPct >= 25.0 ? "#92400E" : "#1E3A8A");
+                        string cpuTextColor = totalCpuPct >= 60.0 ? "#991B1B" : (totalCpuPct >= 25.0 ? "#92400E" : "#1E3A8A");
                         var cpuBrush = BrushFromHex(cpuStroke);
                         BannerCpuBox.Stroke = cpuBrush;
                         BannerCpuCore.Fill = cpuBrush;
                         BannerCpuPins.Stroke = cpuBrush;
-                        BannerCpuTxt.Foreground = BrushFromHex(cpuText_color);
+                        BannerCpuTxt.Foreground = BrushFromHex(cpuTextColor);
 
                         // The RAM thresholds are lower than the CPU ones: red at 25% or above,
                         // amber at 10% or above, and teal otherwise.
                         string ramStroke = totalRamPct >= 25.0 ? "#DC2626" : (totalRamPct >= 10.0 ? "#D97706" : "#0D9488");
-                        string ramText_color = totalRamPct >= 25.0 ? "#991B1B" : (totalRamPct >= 10.0 ? "#92400E" : "#115E59");
+                        string ramTextColor = totalRamPct >= 25.0 ? "#991B1B" : (totalRamPct >= 10.0 ? "#92400E" : "#115E59");
                         var ramBrush = BrushFromHex(ramStroke);
                         BannerRamFrame.Stroke = ramBrush;
                         BannerRamChips.Fill = ramBrush;
-                        BannerRamTxt.Foreground = BrushFromHex(ramText_color);
+                        BannerRamTxt.Foreground = BrushFromHex(ramTextColor);
 
                     }));
                 }
@@ -201,7 +201,7 @@ namespace EltaTo
             try
             {
                 // An unparseable port falls back to 1883, the standard unencrypted MQTT port.
-                int port = int.TryParse(MqttBrokerPortTxt?.Text, out int p) ? p : 1883;
+                int port = int.TryParse(MqttBrokerPortTxt?.Text, out int parsedPort) ? parsedPort : 1883;
                 MqttBroadcastManager.EnsureFirewallRuleAsync(port);
             }
             catch { }
@@ -479,11 +479,11 @@ namespace EltaTo
             // rate, or a poll interval of zero or less, keeps the previous value.
             cfg.inputPort = SplitterInputPortCombo.Text.Trim();
             
-            if (SplitterInputBaudCombo.SelectedItem is ComboBoxItem bi && int.TryParse(bi.Content?.ToString(), out int b))
-                cfg.inputBaudRate = b;
+            if (SplitterInputBaudCombo.SelectedItem is ComboBoxItem bi && int.TryParse(bi.Content?.ToString(), out int baud))
+                cfg.inputBaudRate = baud;
             
-            if (int.TryParse(SplitterPollMsTxt.Text.Trim(), out int p) && p > 0)
-                cfg.pollIntervalMs = p;
+            if (int.TryParse(SplitterPollMsTxt.Text.Trim(), out int pollMs) && pollMs > 0)
+                cfg.pollIntervalMs = pollMs;
 
             cfg.autoStart = SplitterAutoStartChk.IsChecked == true;
 
@@ -567,8 +567,8 @@ namespace EltaTo
             if (string.IsNullOrWhiteSpace(outPort)) return;
 
             int outBaud = 9600;
-            if (SplitterAddOutBaudCombo.SelectedItem is ComboBoxItem bi && int.TryParse(bi.Content?.ToString(), out int bav) && bav > 0)
-                outBaud = bav;
+            if (SplitterAddOutBaudCombo.SelectedItem is ComboBoxItem bi && int.TryParse(bi.Content?.ToString(), out int baud) && baud > 0)
+                outBaud = baud;
 
             string internalPort = "";
             bool needsRegistration = false;
