@@ -255,7 +255,7 @@ namespace EltaTo
             }
 
             // Detect input conflict
-            var (physPorts, _p2, _p3) = LaserSplitterService.ClassifySystemPorts();
+            var (physPorts, _, _) = LaserSplitterService.ClassifySystemPorts();
             // A null input port becomes empty and is upper-cased, so comparisons below ignore
             // case.
             var inPort = (config.inputPort ?? "").Trim().ToUpperInvariant();
@@ -300,13 +300,13 @@ namespace EltaTo
             // A missing or self-referencing internal port is reassigned. Each internal port,
             // whether kept or newly resolved, goes into usedInternal before the next row, so later
             // rows see every earlier assignment.
-            foreach (var out1 in config.outputPorts.Where(x => x.type == "COM_SERIAL"))
+            foreach (var output in config.outputPorts.Where(x => x.type == "COM_SERIAL"))
             {
-                if (string.IsNullOrWhiteSpace(out1.internalPort) || out1.internalPort.Equals(out1.targetPort, StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrWhiteSpace(output.internalPort) || output.internalPort.Equals(output.targetPort, StringComparison.OrdinalIgnoreCase))
                 {
-                    out1.internalPort = LaserSplitterService.AutoResolveInternalCompanionPort(out1.targetPort, usedInternal);
+                    output.internalPort = LaserSplitterService.AutoResolveInternalCompanionPort(output.targetPort, usedInternal);
                 }
-                usedInternal.Add(out1.internalPort);
+                usedInternal.Add(output.internalPort);
             }
 
             // Save and apply elevated setup on ALL configured output targets!
