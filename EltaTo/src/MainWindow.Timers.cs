@@ -40,7 +40,7 @@ namespace EltaTo
             double dur = 0.25;
             UIElement[] screens = { DashboardGrid, EnergyMeterGrid, ConfigGrid, AdminSettingsGrid, AlertsGrid, ElvalorCleanupGrid, SplitterGrid, MqttGrid };
 
-            // [ARROW BUTTON ANIMATION] หาตำแหน่งหน้าจอปัจจุบันก่อนย้ายไป
+            // หาตำแหน่งหน้าจอปัจจุบันก่อนย้ายไป
             int oldIndex = 0;
             for (int i = 0; i < screens.Length; i++)
             {
@@ -206,7 +206,7 @@ namespace EltaTo
 
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value;
         }
-        // [เพิ่มใหม่] Converter สำหรับสีข้าง (Left Bar) ถ้าคิวมีปัญหาให้เป็นสีแดง
+        // Converter สำหรับสีข้าง (Left Bar) ถ้าคิวมีปัญหาให้เป็นสีแดง
         public class JobStatusToBorderColorConverter : System.Windows.Data.IValueConverter
         {
             public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -218,7 +218,7 @@ namespace EltaTo
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value;
         }
 
-        // [อัปเกรด Converter ตัวเก่า] ส่งข้อความภาษาไทยลงป้ายสถานะ
+        // ส่งข้อความภาษาไทยลงป้ายสถานะ
         public class JobStatusToTextConverter : System.Windows.Data.IValueConverter
         {
             public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -281,7 +281,7 @@ namespace EltaTo
                 while (reader.Read())
                 {
                     var processedAt = reader.GetDateTime(13);
-                    // แก้ไข Error หน่วย: ถ้าเป็นงาน SmartKatt Auto-Sync ที่บันทึกเป็น UTC ให้แปลงเป็น Local Time ตอนแสดงผล
+                    // ถ้าเป็นงาน SmartKatt Auto-Sync ที่บันทึกเป็น UTC ให้แปลงเป็น Local Time ตอนแสดงผล
                     if (Math.Abs((DateTime.UtcNow - processedAt).TotalMinutes) < 5 && (DateTime.Now - processedAt).TotalHours > 3)
                     {
                         processedAt = processedAt.ToLocalTime();
@@ -643,7 +643,7 @@ namespace EltaTo
                     }
                 }
 
-                // [ปรับปรุง] แยกวางแถบสถานะสแกนไฟล์ CSV ออกมาให้สดชื่นเรียลไทม์ไม่ถูกดึงพักค้าง
+                // แยกวางแถบสถานะสแกนไฟล์ CSV ออกมาให้สดชื่นเรียลไทม์ไม่ถูกดึงพักค้าง
                 CleanUpExpiredSnoozes();
                 UpdateCsvScanStatus(DateTime.Now);
 
