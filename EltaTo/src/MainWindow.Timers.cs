@@ -425,10 +425,9 @@ namespace EltaTo
                         else
                         {
                             // รูปแบบย่อ: WO|MODEL|X|Y|W|L, LABEL|SSCC|Lot|Pkg|WO|MODEL|INCH|INCHY|RUN|RUNY|CHANGE|CHANGEY, หรือ RAW
-                            var span = row;
                             // Every comma splits, so a row with LABEL in parts[5] reaches the
                             // extended branch and its offset fields.
-                            var parts = span.Split(',', StringSplitOptions.TrimEntries);
+                            var parts = row.Split(',', StringSplitOptions.TrimEntries);
 
                             // A LABEL row has the marker in its first field. It maps to WO =
                             // parts[2], barcode = parts[1], and the size text built from
@@ -519,10 +518,10 @@ namespace EltaTo
                             // WO, barcode and model. Its status records the row length, for
                             // example "Parse Failed (42 chars)".
                             _viewModel.Jobs.Add(CreateJob(
-                                workOrder: span,
-                                barcode: span,
+                                workOrder: row,
+                                barcode: row,
                                 line: "",
-                                productModel: span,
+                                productModel: row,
                                 inchX: 0, inchY: 0,
                                 runX: 0, runY: 0,
                                 changeX: 0, changeY: 0,
