@@ -124,8 +124,8 @@ namespace EltaTo
                     // off-screen the next time it is shown.
                     slideOut.Completed += (s, ev) => { screen.Visibility = Visibility.Collapsed; if (screen.RenderTransform is TranslateTransform tt) { tt.BeginAnimation(TranslateTransform.XProperty, null); tt.X = 0; } };
                     screen.RenderTransformOrigin = new Point(0.5, 0.5);
-                    if (screen.RenderTransform is TranslateTransform tt2) tt2.BeginAnimation(TranslateTransform.XProperty, slideOut);
-                    else { screen.RenderTransform = new TranslateTransform(); var t3 = new DoubleAnimation { To = outOffset, Duration = TimeSpan.FromSeconds(0.22) }; t3.Completed += (s, ev) => { screen.Visibility = Visibility.Collapsed; screen.RenderTransform = Transform.Identity; }; screen.RenderTransform.BeginAnimation(TranslateTransform.XProperty, t3); }
+                    if (screen.RenderTransform is TranslateTransform translate) translate.BeginAnimation(TranslateTransform.XProperty, slideOut);
+                    else { screen.RenderTransform = new TranslateTransform(); var newSlideOut = new DoubleAnimation { To = outOffset, Duration = TimeSpan.FromSeconds(0.22) }; newSlideOut.Completed += (s, ev) => { screen.Visibility = Visibility.Collapsed; screen.RenderTransform = Transform.Identity; }; screen.RenderTransform.BeginAnimation(TranslateTransform.XProperty, newSlideOut); }
                 }
                 // slide ใหม่เข้า
                 targetScreen.RenderTransformOrigin = new Point(0.5, 0.5);
