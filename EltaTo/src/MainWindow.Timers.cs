@@ -691,8 +691,7 @@ namespace EltaTo
 
                 // The cleanup log is written before the mail is attempted, so a mail failure never
                 // loses the log entry.
-                var cleanupLogService = new DbCleanupLogService();
-                cleanupLogService.Write(new DbCleanupLogEntry
+                new DbCleanupLogService().Write(new DbCleanupLogEntry
                 {
                     Timestamp = DateTime.Now,
                     Trigger = "Auto",
