@@ -40,7 +40,7 @@ namespace EltaTo
             double dur = 0.25;
             UIElement[] screens = { DashboardGrid, EnergyMeterGrid, ConfigGrid, AdminSettingsGrid, AlertsGrid, ElvalorCleanupGrid, SplitterGrid, MqttGrid };
 
-            // [ARROW BUTTON ANIMATION] หาตำแหน่งหน้าจอปัจจุบันก่อนย้ายไป
+            // หาตำแหน่งหน้าจอปัจจุบันก่อนย้ายไป
             int oldIndex = 0;
             for (int i = 0; i < screens.Length; i++)
             {
@@ -124,8 +124,8 @@ namespace EltaTo
                     // off-screen the next time it is shown.
                     slideOut.Completed += (s, ev) => { screen.Visibility = Visibility.Collapsed; if (screen.RenderTransform is TranslateTransform tt) { tt.BeginAnimation(TranslateTransform.XProperty, null); tt.X = 0; } };
                     screen.RenderTransformOrigin = new Point(0.5, 0.5);
-                    if (screen.RenderTransform is TranslateTransform tt2) tt2.BeginAnimation(TranslateTransform.XProperty, slideOut);
-                    else { screen.RenderTransform = new TranslateTransform(); var t3 = new DoubleAnimation { To = outOffset, Duration = TimeSpan.FromSeconds(0.22) }; t3.Completed += (s, ev) => { screen.Visibility = Visibility.Collapsed; screen.RenderTransform = Transform.Identity; }; screen.RenderTransform.BeginAnimation(TranslateTransform.XProperty, t3); }
+                    if (screen.RenderTransform is TranslateTransform translate) translate.BeginAnimation(TranslateTransform.XProperty, slideOut);
+                    else { screen.RenderTransform = new TranslateTransform(); var newSlideOut = new DoubleAnimation { To = outOffset, Duration = TimeSpan.FromSeconds(0.22) }; newSlideOut.Completed += (s, ev) => { screen.Visibility = Visibility.Collapsed; screen.RenderTransform = Transform.Identity; }; screen.RenderTransform.BeginAnimation(TranslateTransform.XProperty, newSlideOut); }
                 }
                 // slide ใหม่เข้า
                 targetScreen.RenderTransformOrigin = new Point(0.5, 0.5);
@@ -206,7 +206,7 @@ namespace EltaTo
 
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value;
         }
-        // [เพิ่มใหม่] Converter สำหรับสีข้าง (Left Bar) ถ้าคิวมีปัญหาให้เป็นสีแดง
+        // Converter สำหรับสีข้าง (Left Bar) ถ้าคิวมีปัญหาให้เป็นสีแดง
         public class JobStatusToBorderColorConverter : System.Windows.Data.IValueConverter
         {
             public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -218,7 +218,7 @@ namespace EltaTo
             public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => value;
         }
 
-        // [อัปเกรด Converter ตัวเก่า] ส่งข้อความภาษาไทยลงป้ายสถานะ
+        // ส่งข้อความภาษาไทยลงป้ายสถานะ
         public class JobStatusToTextConverter : System.Windows.Data.IValueConverter
         {
             public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -281,7 +281,7 @@ namespace EltaTo
                 while (reader.Read())
                 {
                     var processedAt = reader.GetDateTime(13);
-                    // แก้ไข Error หน่วย: ถ้าเป็นงาน SmartKatt Auto-Sync ที่บันทึกเป็น UTC ให้แปลงเป็น Local Time ตอนแสดงผล
+                    // ถ้าเป็นงาน SmartKatt Auto-Sync ที่บันทึกเป็น UTC ให้แปลงเป็น Local Time ตอนแสดงผล
                     if (Math.Abs((DateTime.UtcNow - processedAt).TotalMinutes) < 5 && (DateTime.Now - processedAt).TotalHours > 3)
                     {
                         processedAt = processedAt.ToLocalTime();
@@ -425,10 +425,9 @@ namespace EltaTo
                         else
                         {
                             // รูปแบบย่อ: WO|MODEL|X|Y|W|L, LABEL|SSCC|Lot|Pkg|WO|MODEL|INCH|INCHY|RUN|RUNY|CHANGE|CHANGEY, หรือ RAW
-                            var span = row;
                             // Every comma splits, so a row with LABEL in parts[5] reaches the
                             // extended branch and its offset fields.
-                            var parts = span.Split(',', StringSplitOptions.TrimEntries);
+                            var parts = row.Split(',', StringSplitOptions.TrimEntries);
 
                             // A LABEL row has the marker in its first field. It maps to WO =
                             // parts[2], barcode = parts[1], and the size text built from
@@ -519,10 +518,10 @@ namespace EltaTo
                             // WO, barcode and model. Its status records the row length, for
                             // example "Parse Failed (42 chars)".
                             _viewModel.Jobs.Add(CreateJob(
-                                workOrder: span,
-                                barcode: span,
+                                workOrder: row,
+                                barcode: row,
                                 line: "",
-                                productModel: span,
+                                productModel: row,
                                 inchX: 0, inchY: 0,
                                 runX: 0, runY: 0,
                                 changeX: 0, changeY: 0,
@@ -643,7 +642,7 @@ namespace EltaTo
                     }
                 }
 
-                // [ปรับปรุง] แยกวางแถบสถานะสแกนไฟล์ CSV ออกมาให้สดชื่นเรียลไทม์ไม่ถูกดึงพักค้าง
+                // แยกวางแถบสถานะสแกนไฟล์ CSV ออกมาให้สดชื่นเรียลไทม์ไม่ถูกดึงพักค้าง
                 CleanUpExpiredSnoozes();
                 UpdateCsvScanStatus(DateTime.Now);
 
@@ -692,8 +691,7 @@ namespace EltaTo
 
                 // The cleanup log is written before the mail is attempted, so a mail failure never
                 // loses the log entry.
-                var cleanupLogService = new DbCleanupLogService();
-                cleanupLogService.Write(new DbCleanupLogEntry
+                new DbCleanupLogService().Write(new DbCleanupLogEntry
                 {
                     Timestamp = DateTime.Now,
                     Trigger = "Auto",
