@@ -291,9 +291,9 @@ public sealed partial class MqttBroadcastManager
                     if (useBuiltIn && _mqttServer == null)
                     {
                         try { await StartBuiltInBrokerAsync(brokerPort, mqttUser, mqttPass, ns); }
-                        catch (Exception ex4)
+                        catch (Exception brokerEx)
                         {
-                            SetState($"Port {brokerPort} Busy", "#E74C3C", "Built-in Broker", $"0.0.0.0:{brokerPort}", ex4.Message);
+                            SetState($"Port {brokerPort} Busy", "#E74C3C", "Built-in Broker", $"0.0.0.0:{brokerPort}", brokerEx.Message);
                             EmitStatus();
                             await WaitIntervalAsync(intervalMs, ct); continue;
                         }
@@ -301,9 +301,9 @@ public sealed partial class MqttBroadcastManager
                     else if (!useBuiltIn && (_mqttClient == null || !_mqttClient.IsConnected))
                     {
                         try { await StartMqttClientAsync(brokerHost, brokerPort, mqttUser, mqttPass, ns, prefix, ctrlId, ctrlType, ct); }
-                        catch (Exception ex5)
+                        catch (Exception clientEx)
                         {
-                            SetState("Reconnecting...", "#E67E22", "Client", $"{brokerHost}:{brokerPort}", ex5.Message);
+                            SetState("Reconnecting...", "#E67E22", "Client", $"{brokerHost}:{brokerPort}", clientEx.Message);
                             EmitStatus();
                             await WaitIntervalAsync(intervalMs, ct); continue;
                         }
