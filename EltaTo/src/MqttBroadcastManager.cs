@@ -1197,13 +1197,13 @@ poll(); setInterval(poll,1000);
                 catch { }
 
                 // 2) Rule is missing or port changed. Prepare command.
-                string cmd1883Str = $"netsh advfirewall firewall add rule name=\"ELVAZO-MQTT\" dir=in action=allow protocol=TCP localport={activePort}";
+                string addRuleCmd = $"netsh advfirewall firewall add rule name=\"ELVAZO-MQTT\" dir=in action=allow protocol=TCP localport={activePort}";
                 string netshArgs = $"advfirewall firewall add rule name=\"ELVAZO-MQTT\" dir=in action=allow protocol=TCP localport={activePort}";
 
                 bool hasAdminRights = false;
                 try
                 {
-                    var psiElev = new System.Diagnostics.ProcessStartInfo
+                    var directPsi = new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = "netsh.exe",
                         Arguments = netshArgs,
@@ -1211,11 +1211,11 @@ poll(); setInterval(poll,1000);
                         UseShellExecute = false,
                         WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                     };
-                    using var pElev = System.Diagnostics.Process.Start(psiElev);
-                    if (pElev != null)
+                    using var directProc = System.Diagnostics.Process.Start(directPsi);
+                    if (directProc != null)
                     {
-                        pElev.WaitForExit(4000);
-                        if (pElev.ExitCode == 0) hasAdminRights = true;
+                        directProc.WaitForExit(4000);
+                        if (directProc.ExitCode == 0) hasAdminRights = true;
                     }
                 }
                 catch { }
@@ -1233,7 +1233,7 @@ poll(); setInterval(poll,1000);
                         if (System.IO.Directory.Exists(dir))
                         {
                             string batPath = System.IO.Path.Combine(dir, "exec_elevated.bat");
-                            System.IO.File.WriteAllText(batPath, cmd1883Str + Environment.NewLine);
+                            System.IO.File.WriteAllText(batPath, addRuleCmd + Environment.NewLine);
                         }
                     }
                 }
@@ -1243,7 +1243,7 @@ poll(); setInterval(poll,1000);
                 {
                     try
                     {
-                        string adminCmd = $"/c {cmd1883Str}";
+                        string adminCmd = $"/c {addRuleCmd}";
                         var psiAdmin = new System.Diagnostics.ProcessStartInfo
                         {
                             FileName = "cmd.exe",
@@ -1263,7 +1263,7 @@ poll(); setInterval(poll,1000);
                 {
                     try
                     {
-                        var psi2 = new System.Diagnostics.ProcessStartInfo
+                        var defaultPortPsi = new System.Diagnostics.ProcessStartInfo
                         {
                             FileName = "netsh.exe",
                             Arguments = "advfirewall firewall add rule name=\"ELVAZO-MQTT\" dir=in action=allow protocol=TCP localport=1883",
@@ -1271,8 +1271,8 @@ poll(); setInterval(poll,1000);
                             UseShellExecute = false,
                             WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                         };
-                        using var p2 = System.Diagnostics.Process.Start(psi2);
-                        p2?.WaitForExit(3000);
+                        using var defaultPortProc = System.Diagnostics.Process.Start(defaultPortPsi);
+                        defaultPortProc?.WaitForExit(3000);
                     }
                     catch { }
                 }
