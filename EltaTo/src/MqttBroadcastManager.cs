@@ -320,9 +320,9 @@ public sealed partial class MqttBroadcastManager
                             _latestPreviews = livePreviews;
                             _lastError = "None";
                             string statusTxt = livePreviews.Count > 0 ? $"Receiving LabVIEW Live ({livePreviews.Count} lines)" : "Listening for LabVIEW MQTT...";
-                            string mdTxt = useBuiltIn ? "Built-in Broker (Listen Only)" : "Client (Listen Only)";
-                            string epTxt = useBuiltIn ? $"0.0.0.0:{brokerPort}" : $"{brokerHost}:{brokerPort}";
-                            SetState(statusTxt, "#27AE60", mdTxt, epTxt, "None");
+                            string modeTxt = useBuiltIn ? "Built-in Broker (Listen Only)" : "Client (Listen Only)";
+                            string endpointTxt = useBuiltIn ? $"0.0.0.0:{brokerPort}" : $"{brokerHost}:{brokerPort}";
+                            SetState(statusTxt, "#27AE60", modeTxt, endpointTxt, "None");
                         }
                     }
                     else
@@ -335,7 +335,7 @@ public sealed partial class MqttBroadcastManager
 
                         foreach (var row in rows)
                         {
-                            string rawLine = row.TryGetValue("Line", out object? l) && l != null ? l.ToString()! : $"ID_{(row.TryGetValue("ID", out object? i) ? i : 0)}";
+                            string rawLine = row.TryGetValue("Line", out object? lineCell) && lineCell != null ? lineCell.ToString()! : $"ID_{(row.TryGetValue("ID", out object? idCell) ? idCell : 0)}";
                             string lineKey = SanitizeTopicSegment(rawLine);
                             currentLines.Add(lineKey);
 
@@ -358,9 +358,9 @@ public sealed partial class MqttBroadcastManager
                             });
 
                             string fingerprint = JsonSerializer.Serialize(row);
-                            bool haschanged = !lastFingerprints.TryGetValue(lineKey, out string? oldFp) || oldFp != fingerprint;
+                            bool hasChanged = !lastFingerprints.TryGetValue(lineKey, out string? oldFp) || oldFp != fingerprint;
 
-                            if (haschanged || (cycle % 5 == 0))
+                            if (hasChanged || (cycle % 5 == 0))
                             {
                                 var outputDict = new JsonObject
                                 {
@@ -374,8 +374,8 @@ public sealed partial class MqttBroadcastManager
                                     outputDict[kvp.Key] = ToJsonNode(kvp.Value);
                                 }
 
-                                var q = (haschanged && alarmSummary != "OK") ? MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce : MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce;
-                                await PublishMessageAsync(prefix + "/status/" + lineKey, outputDict.ToJsonString(), retain, q);
+                                var qos = (hasChanged && alarmSummary != "OK") ? MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce : MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce;
+                                await PublishMessageAsync(prefix + "/status/" + lineKey, outputDict.ToJsonString(), retain, qos);
                                 lastFingerprints[lineKey] = fingerprint;
                             }
                         }
@@ -443,8 +443,8 @@ public sealed partial class MqttBroadcastManager
         {
             try
             {
-                var ofl = new JsonObject { ["controller_id"] = ctrlId, ["controller_type"] = ctrlType, ["status"] = "offline", ["timestamp"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz") };
-                await PublishMessageAsync(prefix + "/health", ofl.ToJsonString(), true, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce);
+                var offline = new JsonObject { ["controller_id"] = ctrlId, ["controller_type"] = ctrlType, ["status"] = "offline", ["timestamp"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz") };
+                await PublishMessageAsync(prefix + "/health", offline.ToJsonString(), true, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce);
             }
             catch { }
             StopTransports();
