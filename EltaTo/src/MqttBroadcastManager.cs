@@ -952,8 +952,8 @@ poll(); setInterval(poll,1000);
 
     private static string ReadDictSpool(Dictionary<string, object?> row)
     {
-        if (row.TryGetValue("SpoolID", out object? s1) && s1 != null) return s1.ToString() ?? "";
-        if (row.TryGetValue("Spool", out object? s2) && s2 != null) return s2.ToString() ?? "";
+        if (row.TryGetValue("SpoolID", out object? spoolId) && spoolId != null) return spoolId.ToString() ?? "";
+        if (row.TryGetValue("Spool", out object? spool) && spool != null) return spool.ToString() ?? "";
         return "";
     }
 
