@@ -291,9 +291,9 @@ public sealed partial class MqttBroadcastManager
                     if (useBuiltIn && _mqttServer == null)
                     {
                         try { await StartBuiltInBrokerAsync(brokerPort, mqttUser, mqttPass, ns); }
-                        catch (Exception ex4)
+                        catch (Exception brokerEx)
                         {
-                            SetState($"Port {brokerPort} Busy", "#E74C3C", "Built-in Broker", $"0.0.0.0:{brokerPort}", ex4.Message);
+                            SetState($"Port {brokerPort} Busy", "#E74C3C", "Built-in Broker", $"0.0.0.0:{brokerPort}", brokerEx.Message);
                             EmitStatus();
                             await WaitIntervalAsync(intervalMs, ct); continue;
                         }
@@ -301,9 +301,9 @@ public sealed partial class MqttBroadcastManager
                     else if (!useBuiltIn && (_mqttClient == null || !_mqttClient.IsConnected))
                     {
                         try { await StartMqttClientAsync(brokerHost, brokerPort, mqttUser, mqttPass, ns, prefix, ctrlId, ctrlType, ct); }
-                        catch (Exception ex5)
+                        catch (Exception clientEx)
                         {
-                            SetState("Reconnecting...", "#E67E22", "Client", $"{brokerHost}:{brokerPort}", ex5.Message);
+                            SetState("Reconnecting...", "#E67E22", "Client", $"{brokerHost}:{brokerPort}", clientEx.Message);
                             EmitStatus();
                             await WaitIntervalAsync(intervalMs, ct); continue;
                         }
@@ -320,9 +320,9 @@ public sealed partial class MqttBroadcastManager
                             _latestPreviews = livePreviews;
                             _lastError = "None";
                             string statusTxt = livePreviews.Count > 0 ? $"Receiving LabVIEW Live ({livePreviews.Count} lines)" : "Listening for LabVIEW MQTT...";
-                            string mdTxt = useBuiltIn ? "Built-in Broker (Listen Only)" : "Client (Listen Only)";
-                            string epTxt = useBuiltIn ? $"0.0.0.0:{brokerPort}" : $"{brokerHost}:{brokerPort}";
-                            SetState(statusTxt, "#27AE60", mdTxt, epTxt, "None");
+                            string modeTxt = useBuiltIn ? "Built-in Broker (Listen Only)" : "Client (Listen Only)";
+                            string endpointTxt = useBuiltIn ? $"0.0.0.0:{brokerPort}" : $"{brokerHost}:{brokerPort}";
+                            SetState(statusTxt, "#27AE60", modeTxt, endpointTxt, "None");
                         }
                     }
                     else
@@ -335,7 +335,7 @@ public sealed partial class MqttBroadcastManager
 
                         foreach (var row in rows)
                         {
-                            string rawLine = row.TryGetValue("Line", out object? l) && l != null ? l.ToString()! : $"ID_{(row.TryGetValue("ID", out object? i) ? i : 0)}";
+                            string rawLine = row.TryGetValue("Line", out object? lineCell) && lineCell != null ? lineCell.ToString()! : $"ID_{(row.TryGetValue("ID", out object? idCell) ? idCell : 0)}";
                             string lineKey = SanitizeTopicSegment(rawLine);
                             currentLines.Add(lineKey);
 
@@ -358,9 +358,9 @@ public sealed partial class MqttBroadcastManager
                             });
 
                             string fingerprint = JsonSerializer.Serialize(row);
-                            bool haschanged = !lastFingerprints.TryGetValue(lineKey, out string? oldFp) || oldFp != fingerprint;
+                            bool hasChanged = !lastFingerprints.TryGetValue(lineKey, out string? oldFp) || oldFp != fingerprint;
 
-                            if (haschanged || (cycle % 5 == 0))
+                            if (hasChanged || (cycle % 5 == 0))
                             {
                                 var outputDict = new JsonObject
                                 {
@@ -374,8 +374,8 @@ public sealed partial class MqttBroadcastManager
                                     outputDict[kvp.Key] = ToJsonNode(kvp.Value);
                                 }
 
-                                var q = (haschanged && alarmSummary != "OK") ? MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce : MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce;
-                                await PublishMessageAsync(prefix + "/status/" + lineKey, outputDict.ToJsonString(), retain, q);
+                                var qos = (hasChanged && alarmSummary != "OK") ? MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce : MQTTnet.Protocol.MqttQualityOfServiceLevel.AtMostOnce;
+                                await PublishMessageAsync(prefix + "/status/" + lineKey, outputDict.ToJsonString(), retain, qos);
                                 lastFingerprints[lineKey] = fingerprint;
                             }
                         }
@@ -443,8 +443,8 @@ public sealed partial class MqttBroadcastManager
         {
             try
             {
-                var ofl = new JsonObject { ["controller_id"] = ctrlId, ["controller_type"] = ctrlType, ["status"] = "offline", ["timestamp"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz") };
-                await PublishMessageAsync(prefix + "/health", ofl.ToJsonString(), true, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce);
+                var offline = new JsonObject { ["controller_id"] = ctrlId, ["controller_type"] = ctrlType, ["status"] = "offline", ["timestamp"] = DateTimeOffset.Now.ToString("yyyy-MM-ddTHH:mm:ss.fffzzz") };
+                await PublishMessageAsync(prefix + "/health", offline.ToJsonString(), true, MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce);
             }
             catch { }
             StopTransports();
@@ -952,8 +952,8 @@ poll(); setInterval(poll,1000);
 
     private static string ReadDictSpool(Dictionary<string, object?> row)
     {
-        if (row.TryGetValue("SpoolID", out object? s1) && s1 != null) return s1.ToString() ?? "";
-        if (row.TryGetValue("Spool", out object? s2) && s2 != null) return s2.ToString() ?? "";
+        if (row.TryGetValue("SpoolID", out object? spoolId) && spoolId != null) return spoolId.ToString() ?? "";
+        if (row.TryGetValue("Spool", out object? spool) && spool != null) return spool.ToString() ?? "";
         return "";
     }
 
@@ -1197,13 +1197,13 @@ poll(); setInterval(poll,1000);
                 catch { }
 
                 // 2) Rule is missing or port changed. Prepare command.
-                string cmd1883Str = $"netsh advfirewall firewall add rule name=\"ELVAZO-MQTT\" dir=in action=allow protocol=TCP localport={activePort}";
+                string addRuleCmd = $"netsh advfirewall firewall add rule name=\"ELVAZO-MQTT\" dir=in action=allow protocol=TCP localport={activePort}";
                 string netshArgs = $"advfirewall firewall add rule name=\"ELVAZO-MQTT\" dir=in action=allow protocol=TCP localport={activePort}";
 
                 bool hasAdminRights = false;
                 try
                 {
-                    var psiElev = new System.Diagnostics.ProcessStartInfo
+                    var directPsi = new System.Diagnostics.ProcessStartInfo
                     {
                         FileName = "netsh.exe",
                         Arguments = netshArgs,
@@ -1211,11 +1211,11 @@ poll(); setInterval(poll,1000);
                         UseShellExecute = false,
                         WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                     };
-                    using var pElev = System.Diagnostics.Process.Start(psiElev);
-                    if (pElev != null)
+                    using var directProc = System.Diagnostics.Process.Start(directPsi);
+                    if (directProc != null)
                     {
-                        pElev.WaitForExit(4000);
-                        if (pElev.ExitCode == 0) hasAdminRights = true;
+                        directProc.WaitForExit(4000);
+                        if (directProc.ExitCode == 0) hasAdminRights = true;
                     }
                 }
                 catch { }
@@ -1233,7 +1233,7 @@ poll(); setInterval(poll,1000);
                         if (System.IO.Directory.Exists(dir))
                         {
                             string batPath = System.IO.Path.Combine(dir, "exec_elevated.bat");
-                            System.IO.File.WriteAllText(batPath, cmd1883Str + Environment.NewLine);
+                            System.IO.File.WriteAllText(batPath, addRuleCmd + Environment.NewLine);
                         }
                     }
                 }
@@ -1243,7 +1243,7 @@ poll(); setInterval(poll,1000);
                 {
                     try
                     {
-                        string adminCmd = $"/c {cmd1883Str}";
+                        string adminCmd = $"/c {addRuleCmd}";
                         var psiAdmin = new System.Diagnostics.ProcessStartInfo
                         {
                             FileName = "cmd.exe",
@@ -1263,7 +1263,7 @@ poll(); setInterval(poll,1000);
                 {
                     try
                     {
-                        var psi2 = new System.Diagnostics.ProcessStartInfo
+                        var defaultPortPsi = new System.Diagnostics.ProcessStartInfo
                         {
                             FileName = "netsh.exe",
                             Arguments = "advfirewall firewall add rule name=\"ELVAZO-MQTT\" dir=in action=allow protocol=TCP localport=1883",
@@ -1271,8 +1271,8 @@ poll(); setInterval(poll,1000);
                             UseShellExecute = false,
                             WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
                         };
-                        using var p2 = System.Diagnostics.Process.Start(psi2);
-                        p2?.WaitForExit(3000);
+                        using var defaultPortProc = System.Diagnostics.Process.Start(defaultPortPsi);
+                        defaultPortProc?.WaitForExit(3000);
                     }
                     catch { }
                 }
