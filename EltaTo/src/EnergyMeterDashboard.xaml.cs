@@ -109,8 +109,7 @@ DateTime start = LogStartDatePicker.SelectedDate.Value.Date;
 // whole day.
 DateTime end = LogEndDatePicker.SelectedDate.Value.Date.AddDays(1).AddTicks(-1);
 
-var logs = _dbManager.GetHistoricalEnergyLogs(start, end, "Raw");
-DetailedLogsGrid.ItemsSource = logs;
+DetailedLogsGrid.ItemsSource = _dbManager.GetHistoricalEnergyLogs(start, end, "Raw");
 }
 
 private void AnalyticsViewCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
