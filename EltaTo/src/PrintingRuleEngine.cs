@@ -13,7 +13,7 @@ using System.Printing;
 namespace EltaTo
 {
     // =========================================================================
-    // 1. DATA MODELS & CONFIGURATION CLASSES
+    // DATA MODELS & CONFIGURATION CLASSES
     // =========================================================================
     public class PrintingRule
     {
@@ -412,7 +412,7 @@ namespace EltaTo
     }
 
     // =========================================================================
-    // 2. PRINT ENGINE
+    // PRINT ENGINE
     // =========================================================================
     /// <summary>
     /// Watches the machines' CSV file (WatchFilePath) and turns every row appended to it into a
