@@ -152,8 +152,7 @@ namespace EltaTo
                     : (config.ContainsKey("TargetPrinterName") ? config["TargetPrinterName"] : "Print Station");
 
                 // Generate Premium Native PDF Report
-                var pdfGen = new ReportGenerator();
-                byte[] pdfBytes = pdfGen.GeneratePdfReport(title, stats, start, end, machineName);
+                byte[] pdfBytes = new ReportGenerator().GeneratePdfReport(title, stats, start, end, machineName);
 
                 // Save PDF to temp file
                 string fileName = $"ELVAZO_Report_{DateTime.Now:yyyyMMdd_HHmm}.pdf";
