@@ -330,12 +330,12 @@ namespace EltaTo
                     string quotedElvalorDb = "[" + elvalorDb.Replace("]", "]]") + "]";
 
                     // 1. Create SmartKattStatus if not exists
-                    string cs1 = string.IsNullOrWhiteSpace(elvalorUser)
+                    string masterConnStr = string.IsNullOrWhiteSpace(elvalorUser)
                         ? "Server=localhost;Database=master;Trusted_Connection=True;TrustServerCertificate=True;"
                         : $"Server=localhost;Database=master;User Id={elvalorUser};Password={elvalorPass};TrustServerCertificate=True;";
                     // CREATE DATABASE has to run from master, so the first connection targets
                     // master before the second one switches to the new database.
-                    using (var conn = new SqlConnection(cs1))
+                    using (var conn = new SqlConnection(masterConnStr))
                     {
                         conn.Open();
                         using (var cmd = new SqlCommand("IF DB_ID(N'SmartKattStatus') IS NULL CREATE DATABASE SmartKattStatus;", conn))
@@ -345,10 +345,10 @@ namespace EltaTo
                     }
 
                     // 2. Create Schema and Procedures in SmartKattStatus
-                    string cs2 = string.IsNullOrWhiteSpace(elvalorUser)
+                    string smartKattConnStr = string.IsNullOrWhiteSpace(elvalorUser)
                         ? "Server=localhost;Database=SmartKattStatus;Trusted_Connection=True;TrustServerCertificate=True;"
                         : $"Server=localhost;Database=SmartKattStatus;User Id={elvalorUser};Password={elvalorPass};TrustServerCertificate=True;";
-                    using (var conn = new SqlConnection(cs2))
+                    using (var conn = new SqlConnection(smartKattConnStr))
                     {
                         conn.Open();
                         string schemaSql = @"
