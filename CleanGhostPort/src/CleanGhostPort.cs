@@ -117,16 +117,16 @@ public class CleanGhostPort
                     byte[] bitmap = key.GetValue("ComDB") as byte[];
                     if (bitmap != null && bitmap.Length > 0)
                     {
-                        foreach (var p in ports)
+                        foreach (var port in ports)
                         {
-                            string up = p.Trim().ToUpperInvariant();
+                            string portName = port.Trim().ToUpperInvariant();
                             // Ports found under USB or FTDIBUS keep their reservation even when
                             // they are listed as targets.
-                            if (_physicalPorts.Contains(up)) continue;
+                            if (_physicalPorts.Contains(portName)) continue;
                             
                             // Names whose suffix is not a positive integer, such as "COM" or
                             // "COM0", are left alone.
-                            if (up.StartsWith("COM") && int.TryParse(up.Substring(3), out int portNum) && portNum > 0)
+                            if (portName.StartsWith("COM") && int.TryParse(portName.Substring(3), out int portNum) && portNum > 0)
                             {
                                 // ComDB holds one bit per port number, lowest bit first. For
                                 // example COM23 gives bitIndex 22, which is byte 2, bit 6.
@@ -139,7 +139,7 @@ public class CleanGhostPort
                                 if (byteIndex < bitmap.Length)
                                 {
                                     bitmap[byteIndex] &= (byte)~(1 << bitOffset);
-                                    Console.WriteLine("[CleanGhostPort] Cleared " + up + " in ComDB (byte " + byteIndex + ", bit " + bitOffset + ")");
+                                    Console.WriteLine("[CleanGhostPort] Cleared " + portName + " in ComDB (byte " + byteIndex + ", bit " + bitOffset + ")");
                                 }
                             }
                         }
