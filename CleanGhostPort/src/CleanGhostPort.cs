@@ -78,16 +78,16 @@ public class CleanGhostPort
     {
         // Normalised the same way as the names collected by ScanForPorts, so the protection check
         // matches.
-        string p = port.Trim().ToUpperInvariant();
-        if (_physicalPorts.Contains(p))
+        string portName = port.Trim().ToUpperInvariant();
+        if (_physicalPorts.Contains(portName))
         {
-            Console.WriteLine("[CleanGhostPort] Skipping physical port " + p + " (protected)");
+            Console.WriteLine("[CleanGhostPort] Skipping physical port " + portName + " (protected)");
             return;
         }
 
         StringBuilder target = new StringBuilder(1024);
         // A return of 0 means the name has no DOS device mapping, and then nothing is unlinked.
-        uint qResult = QueryDosDevice(p, target, 1024);
+        uint qResult = QueryDosDevice(portName, target, 1024);
 
         if (qResult != 0)
         {
@@ -96,12 +96,12 @@ public class CleanGhostPort
             if (targetPath.IndexOf("com0com", StringComparison.OrdinalIgnoreCase) >= 0 ||
                 targetPath.IndexOf("VCP0", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                Console.WriteLine("[CleanGhostPort] Unlinking " + p + " -> " + targetPath);
+                Console.WriteLine("[CleanGhostPort] Unlinking " + portName + " -> " + targetPath);
                 uint flags = DDD_REMOVE_DEFINITION | DDD_EXACT_MATCH_ON_REMOVE;
                 // Removes only the definitions whose target equals targetPath, twice for a ghost
                 // stacked twice; a mapping underneath with another target stays.
-                DefineDosDevice(flags, p, targetPath);
-                DefineDosDevice(flags, p, targetPath);
+                DefineDosDevice(flags, portName, targetPath);
+                DefineDosDevice(flags, portName, targetPath);
             }
         }
     }
