@@ -1,6 +1,8 @@
 using System.Text.Json;
 using EltaTo;
 
+namespace Program.Tests;
+
 public class WindowServicesTests
 {
     [Fact]
