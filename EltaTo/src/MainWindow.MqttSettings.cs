@@ -54,7 +54,7 @@ namespace EltaTo
                     // Only checked after a failed test in built-in broker mode; a port held by
                     // this app itself is not offered for freeing.
                     var portOwner = _mqttManager.GetPortOwner(parsedPort);
-                    if (portOwner.Free && !portOwner.IsSelf)
+                    if (portOwner.IsOccupied && !portOwner.IsSelf)
                     {
                         string promptMessage = $"{msg}\n\nDo you want ELVAZO-Print to stop '{portOwner.Name}' (PID {portOwner.Pid}) and free port {parsedPort} now?";
                         if (MessageBox.Show(promptMessage, "MQTT Port Conflict — Free Port?", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
@@ -115,7 +115,7 @@ namespace EltaTo
                     // This check runs before anything is saved, so declining or failing to free
                     // the port leaves the stored settings unchanged.
                     var portOwner = _mqttManager.GetPortOwner(parsedPort);
-                    if (portOwner.Free && !portOwner.IsSelf)
+                    if (portOwner.IsOccupied && !portOwner.IsSelf)
                     {
                         string promptMessage = $"Port {parsedPort} is currently used by external software: '{portOwner.Name}' (PID {portOwner.Pid}).\n\n" +
                                                $"ELVAZO-Print's Built-in Broker cannot start until port {parsedPort} is freed.\n\n" +

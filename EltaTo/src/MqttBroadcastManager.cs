@@ -146,7 +146,7 @@ public sealed partial class MqttBroadcastManager
         if (mode.Equals("BuiltInBroker", StringComparison.OrdinalIgnoreCase))
         {
             var owner = GetPortOwner(brokerPort);
-            if (owner.Free)
+            if (owner.IsOccupied)
             {
                 if (owner.IsSelf)
                     return (true, $"{prefixMsg}. Port {brokerPort} is already active and owned by THIS software (ELVAZO-Print Built-in Broker).");
@@ -462,7 +462,7 @@ public sealed partial class MqttBroadcastManager
     private async Task StartBuiltInBrokerAsync(int port, string user, string pass, string ns)
     {
         var preOwner = GetPortOwner(port);
-        if (preOwner.Free && !preOwner.IsSelf)
+        if (preOwner.IsOccupied && !preOwner.IsSelf)
             throw new InvalidOperationException(
                 $"Port {port} is already used by '{preOwner.Name}' (PID {preOwner.Pid}). " +
                 $"Free port {port} or switch MQTT Mode to 'Auto' or 'Client'.");
@@ -1065,7 +1065,7 @@ poll(); setInterval(poll,1000);
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
     }
 
-    public (bool Free, int Pid, string Name, bool IsSelf) GetPortOwner(int port)
+    public (bool IsOccupied, int Pid, string Name, bool IsSelf) GetPortOwner(int port)
     {
         int selfPid = Environment.ProcessId;
 
@@ -1118,7 +1118,7 @@ poll(); setInterval(poll,1000);
     public async Task<(bool Success, string Message)> TryFreePortForBuiltInBrokerAsync(int port)
     {
         var owner = GetPortOwner(port);
-        if (!owner.Free || owner.IsSelf)
+        if (!owner.IsOccupied || owner.IsSelf)
             return (true, $"Port {port} is already free for ELVAZO-Print.");
         try
         {
@@ -1133,7 +1133,7 @@ poll(); setInterval(poll,1000);
                 if (sc != null) await sc.WaitForExitAsync();
             }
             var recheck = GetPortOwner(port);
-            if (recheck.Free && !recheck.IsSelf)
+            if (recheck.IsOccupied && !recheck.IsSelf)
             {
                 using var proc = System.Diagnostics.Process.GetProcessById(recheck.Pid);
                 proc.Kill(entireProcessTree: true);
@@ -1143,7 +1143,7 @@ poll(); setInterval(poll,1000);
             {
                 await Task.Delay(250);
                 var final = GetPortOwner(port);
-                if (!final.Free || final.IsSelf)
+                if (!final.IsOccupied || final.IsSelf)
                     return (true, $"Stopped '{owner.Name}' (PID {owner.Pid}) and freed port {port} for ELVAZO-Print.");
             }
             return (false, $"'{owner.Name}' (PID {owner.Pid}) is still holding port {port}. " +
