@@ -735,7 +735,7 @@ namespace EltaTo
                         $"Parse results:{Environment.NewLine}" +
                         $"- ParseSuccess: {result.SuccessRows}{Environment.NewLine}" +
                         $"- ParseFailed: {result.FailedRows}{Environment.NewLine}";
-                    await _mailer.SendTestEmailAsync(subject, body);
+                    await _mailer.SendEmailAsync(subject, body);
                 }
                 catch (Exception mailEx)
                 {

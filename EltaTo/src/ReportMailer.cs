@@ -27,7 +27,7 @@ namespace EltaTo
         /// Sends a plain-text mail with the SMTP settings, read as the stop alert reads them:
         /// nothing is sent unless SmtpEnabled is "True"; a missing key or a failed send throws.
         /// </summary>
-        public async Task SendTestEmailAsync(string subject, string body)
+        public async Task SendEmailAsync(string subject, string body)
         {
             var config = _db.GetGlobalConfig();
             if (!config.ContainsKey("SmtpEnabled") || config["SmtpEnabled"] != "True")
