@@ -31,7 +31,7 @@ namespace EltaTo
         /// last sample, divided by the wall time multiplied by the logical core count. For example,
         /// 500 ms gained over 1000 ms on 4 cores is 12.5%.
         /// </summary>
-        private void SampleSystemUsageAsync()
+        private void SampleSystemUsage()
         {
             // Only one sample runs at a time. A call made while one is still running returns at
             // once, and the flag is cleared in the finally block.

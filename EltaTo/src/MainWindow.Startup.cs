@@ -96,7 +96,7 @@ namespace EltaTo
 
             LoadSettings();
             RefreshHistoryGrid();
-            RefreshStorageSizesAsync();
+            RefreshStorageSizes();
 
             // The print engine watches the CSV from the start; printing itself is restored to the
             // state UpdateEngineStatus saved, and needs a loaded PRN template like StartEngine_Click.

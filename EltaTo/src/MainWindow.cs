@@ -308,14 +308,14 @@ Windows User: {Environment.UserName}
 
         private void RefreshStorageSizes_Click(object sender, RoutedEventArgs e)
         {
-            RefreshStorageSizesAsync();
+            RefreshStorageSizes();
         }
 
         /// <summary>
-        /// Despite the name, this returns immediately. The size queries run on a pool thread and
+        /// This returns immediately. The size queries run on a pool thread and
         /// the results are pushed back to the UI through Dispatcher.
         /// </summary>
-        private void RefreshStorageSizesAsync()
+        private void RefreshStorageSizes()
         {
             Dispatcher.Invoke(() => StorageLastCheckedTxt.Text = "Checking storage...");
             
@@ -667,11 +667,11 @@ Windows User: {Environment.UserName}
             _prevCpuSampleUtc = DateTime.UtcNow;
             // The first sample is taken straight away so the banner has values before the first
             // 2-second tick, with the CPU baseline time already set.
-            SampleSystemUsageAsync();
+            SampleSystemUsage();
 
             // DispatcherTimer ticks on the UI thread, so the sampling callback begins there.
             _sysStatsTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
-            _sysStatsTimer.Tick += (_, _) => SampleSystemUsageAsync();
+            _sysStatsTimer.Tick += (_, _) => SampleSystemUsage();
             _sysStatsTimer.Start();
         }
     }
