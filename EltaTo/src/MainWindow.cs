@@ -156,27 +156,8 @@ namespace EltaTo
         {
             try
             {
-                var config = _dbManager.GetGlobalConfig();
-                // There are two gates. The caller checks StopAlertEnabled and this method checks
+                // There are two gates. The caller checks StopAlertEnabled and the mailer checks
                 // SmtpEnabled, so both have to be "True", with exact case, before a mail is sent.
-                bool enabled = config.ContainsKey("SmtpEnabled") && config["SmtpEnabled"] == "True";
-                if (!enabled)
-                {
-                    return;
-                }
-
-                // These keys are read directly, so a missing key or a port that is not numeric
-                // throws, and the catch below absorbs it.
-                string host = config["SmtpHost"];
-                int port = int.Parse(config["SmtpPort"]);
-                string user = config["SmtpUser"];
-                string pass = config["SmtpPass"];
-                string to = config["SmtpTo"];
-                bool useTls = config.ContainsKey("SmtpUseTls") && config["SmtpUseTls"] == "True";
-                // When SmtpFromEmail is absent the SMTP user name is used as the sender address.
-                string fromEmail = config.ContainsKey("SmtpFromEmail") ? config["SmtpFromEmail"] : user;
-                string fromName = config.ContainsKey("SmtpFromName") ? config["SmtpFromName"] : "ELVAZO Dashboard";
-
                 string subject = "鈿狅笍 ELVAZO-Print Station Alert - " + Environment.MachineName;
                 string body = $@"
 Subject: {subject}
@@ -186,27 +167,7 @@ Time: {DateTime.Now:yyyy-MM-dd HH:mm:ss}
 PC Name: {Environment.MachineName}
 Windows User: {Environment.UserName}
 ";
-                using MailMessage mail = new MailMessage();
-                mail.From = new MailAddress(fromEmail, fromName);
-
-                // Recipients can be separated by commas, semicolons or a mix. Empty pieces are
-                // dropped, so "a@x; ;b@x," yields two addresses.
-                string[] toAddresses = to.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string addr in toAddresses)
-                {
-                    mail.To.Add(addr.Trim());
-                }
-
-                mail.Subject = subject;
-                mail.Body = body;
-                mail.IsBodyHtml = false;
-
-                using (var client = new SmtpClient(host, port))
-                {
-                    client.EnableSsl = useTls;
-                    client.Credentials = new NetworkCredential(user, pass);
-                    await client.SendMailAsync(mail);
-                }
+                await _mailer.SendEmailAsync(subject, body);
             }
             catch (Exception ex)
             {

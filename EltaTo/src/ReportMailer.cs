@@ -24,8 +24,8 @@ namespace EltaTo
         }
 
         /// <summary>
-        /// Sends a plain-text mail with the SMTP settings, read as the stop alert reads them:
-        /// nothing is sent unless SmtpEnabled is "True"; a missing key or a failed send throws.
+        /// Sends a plain-text mail, such as the stop alert or the cleanup summary, with the SMTP
+        /// settings: nothing is sent unless SmtpEnabled is "True"; a missing key or a failed send throws.
         /// </summary>
         public async Task SendEmailAsync(string subject, string body)
         {
@@ -39,11 +39,14 @@ namespace EltaTo
             string pass = config["SmtpPass"];
             string to = config["SmtpTo"];
             bool useTls = config.ContainsKey("SmtpUseTls") && config["SmtpUseTls"] == "True";
+            // When SmtpFromEmail is absent the SMTP user name is used as the sender address.
             string fromEmail = config.ContainsKey("SmtpFromEmail") ? config["SmtpFromEmail"] : user;
             string fromName = config.ContainsKey("SmtpFromName") ? config["SmtpFromName"] : "ELVAZO Dashboard";
 
             using var mail = new MailMessage();
             mail.From = new MailAddress(fromEmail, fromName);
+            // Recipients can be separated by commas, semicolons or a mix. Empty pieces are
+            // dropped, so "a@x; ;b@x," yields two addresses.
             foreach (string addr in to.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 mail.To.Add(addr.Trim());
