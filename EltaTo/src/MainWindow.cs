@@ -342,7 +342,7 @@ Windows User: {Environment.UserName}
                 CleanupStatusTxt.Text = "Cleaning & shrinking in progress...";
                 CleanupStatusDot.Fill = new SolidColorBrush(Colors.Orange);
                 
-                elvalorRetention = int.TryParse(ElvalorRetentionDaysTxt.Text, out int days) ? days : 90;
+                if (int.TryParse(ElvalorRetentionDaysTxt.Text, out int days)) elvalorRetention = days;
                 elvalorDb = ElvalorDbNameTxt?.Text;
                 elvalorUser = ElvalorDbUserTxt?.Text;
                 elvalorPass = ElvalorDbPassTxt?.Text;
